@@ -154,6 +154,7 @@ namespace ElviRex
                 DiskSpaceInformation2(ref wmiConnection);           
                 SystemInformation2(ref wmiConnection);
                 QFEInformation(ref wmiConnection);
+                ScheduledTasks2(ref wmiConnection);
             } 
             else
             {
@@ -1509,9 +1510,9 @@ namespace ElviRex
                     }
                 }
 
-                if(errorLog != null && errorLog != "")
+                if(Constants.errorLog != null && Constants.errorLog != "")
                 {
-                    returnStr += String.Format(",\"log_entries\": \"{0}\"", errorLog);
+                    returnStr += String.Format(",\"log_entries\": \"{0}\"", Constants.errorLog);
                 }
 
                 returnStr += part12;

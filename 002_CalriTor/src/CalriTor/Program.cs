@@ -459,11 +459,15 @@ namespace CalriTor {
 
 		public static ProcessThread GetCurrentProcessThread()
 		{
+			try {
 			uint threadID = PA_Native.NativeMethods.GetCurrentThreadId();
 			foreach (ProcessThread processThread in Process.GetCurrentProcess().Threads)
 			{
 				if (processThread.Id == threadID)
 					return processThread;
+			}
+			} catch (Exception) {
+				//the threads can't be listed here
 			}
 			return null;
 		}

@@ -1,0 +1,10 @@
+namespace CalriTor
+{
+    // Kind of credentials a script asks the service for (sent by name as <CTYPE>)
+    public enum CredType
+    {
+        ctWINDOWS,
+        ctSSH,
+        ctOTHER
+    }
+}
