@@ -42,11 +42,13 @@ namespace PAService
             foreach (JProperty entry in Section(seed, "credentials"))
                 Held[Key("CRED", entry.Name)] = String.Format("<U>{0}</U><D>{1}</D><P>{2}</P>",
                     WebUtility.HtmlEncode((string)entry.Value["U"]), WebUtility.HtmlEncode((string)entry.Value["D"]), WebUtility.HtmlEncode((string)entry.Value["P"]));
-            foreach (string kind in new string[] { "INV", "PROP", "STAT" })
+            // Sections of values by owner (computer or object id, computer name) and name
+            string[,] byOwner = { { "INV", "inventory" }, { "PROP", "customProps" }, { "STAT", "monitorStatus" } };
+            for (int i = 0; i < byOwner.GetLength(0); i++)
             {
-                foreach (JProperty owner in Section(seed, kind == "INV" ? "inventory" : kind == "PROP" ? "customProps" : "monitorStatus"))
+                foreach (JProperty owner in Section(seed, byOwner[i, 1]))
                     foreach (JProperty entry in ((JObject)owner.Value).Properties())
-                        Held[Key(kind, owner.Name, entry.Name)] = entry.Value.ToString();
+                        Held[Key(byOwner[i, 0], owner.Name, entry.Name)] = entry.Value.ToString();
             }
             Held[Key("API", "GET_SERVER_LIST")] = (string)seed["serverList"] ?? "";
             Held[Key("API", "GET_MONITOR_INFO")] = (string)seed["monitorList"] ?? "";
