@@ -54,6 +54,7 @@ namespace ProgramTests
         public void SupportedPowerShellVersionsAreAMaskOfMajorVersions()
         {
             Assert.Equal(0u, m_fixture.Helper.Run("GET_SUPPORTED_POWERSHELL_VERS|"));
+            Assert.Equal(0u, m_fixture.Helper.Run("GET_SUPPORTED_POWERSHELL_VERS"));     // the documented form, with no parameters
             try
             {
                 Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\PowerShell\1\PowerShellEngine").SetValue("PowerShellVersion", "2.0");

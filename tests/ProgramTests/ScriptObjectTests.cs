@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Linq;
+using System.Net.Security;
 using CalriTor;
 using PAService;
 using ReqRespDNClient;
@@ -115,12 +116,31 @@ namespace ProgramTests
         }
 
         [Fact]
+        public void CertificateWithErrorsIsRefused()
+        {
+            Assert.False(Request.ValidateServerCertificate(null, null, null, SslPolicyErrors.RemoteCertificateNameMismatch));
+            Assert.False(Request.ValidateServerCertificate(null, null, null, SslPolicyErrors.RemoteCertificateChainErrors));
+        }
+
+        [Fact]
         public void ServerAndMonitorListsAndAcknowledgeUseTheApi()
         {
             Hashtable servers = m_mon.GetServerList();
             Assert.Equal(new[] { "7", "8" }, servers.Keys.Cast<string>().OrderBy(k => k));
             Assert.Equal("DB01", ((Hashtable)servers["8"])["name"]);
             Assert.Equal(new[] { "42" }, m_act.GetMonitorList().Keys.Cast<string>());
+            string serverListKey = Service.Key("API", "GET_SERVER_LIST");
+            string serverList = m_fixture.Service.Held[serverListKey];
+            try
+            {
+                // A reply the list can't be built from shows as a failure entry, not as a shorter list
+                m_fixture.Service.Held[serverListKey] = "<servers><server id=\"7\" name=\"WEB01\"/><server id=\"7\" name=\"WEB02\"/></servers>";
+                Assert.Contains(m_act.GetServerList().Keys.Cast<string>(), k => k.StartsWith("Failed to read the API server list."));
+            }
+            finally
+            {
+                m_fixture.Service.Held[serverListKey] = serverList;
+            }
             m_act.AcknowledgeAlert(99, 1, "ops");
             Assert.Contains(m_fixture.Lines("API ACK_ALERT"), l => l.EndsWith("?API=ACK_ALERT&ERRID=99&ACKALERTS=1&ACKBY=ops"));
         }

@@ -23,7 +23,8 @@ namespace CalriTor
             }
             catch (Exception e)
             {
-                e.ToString();
+                Request.RecordErrMsg("APICalls-AcknowledgeAlert", String.Format("Failed to Acknowledge Alert. [Error ID:{0}; Acknowledge By:{1}] {2}", errID, ackedBy, e.Message));
+                retStr += String.Format("Failed to Acknowledge Alert. [Error ID:{0}; Acknowledge By:{1}]", errID, ackedBy);
             }
 
             return retStr;
@@ -52,7 +53,8 @@ namespace CalriTor
             }
             catch (Exception e)
             {
-                e.ToString();
+                Request.RecordErrMsg("APICalls-CreateServerList", String.Format("Failed to get API Server Information output. [ComputerName:{0}; groupID:{1}] {2}", ComputerName, groupID, e.Message));
+                retval[String.Format("Failed to get API Server Information output. [ComputerName:{0}; groupID:{1}]", ComputerName, groupID)] = null;
             }
 
             return retval;
@@ -81,7 +83,8 @@ namespace CalriTor
             }
             catch (Exception e)
             {
-                e.ToString();
+                Request.RecordErrMsg("APICalls-CreateMonitorList", String.Format("Failed to get API Monitor Information output. [ComputerName:{0}; MachineID:{1}] {2}", ComputerName, compID, e.Message));
+                retval[String.Format("Failed to get API Monitor Information output. [ComputerName:{0}; MachineID:{1}]", ComputerName, compID)] = null;
             }
 
             return retval;
@@ -118,7 +121,8 @@ namespace CalriTor
             }
             catch (Exception e)
             {
-                e.ToString();
+                Request.RecordErrMsg("APICalls-CreateAPIHashtable", String.Format("Failed to read the API {0} list. [{1}]", xmlSearchTag, e.Message));
+                mainList[String.Format("Failed to read the API {0} list. [{1}]", xmlSearchTag, e.Message)] = null;
             }
 
             return;

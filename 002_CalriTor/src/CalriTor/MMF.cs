@@ -107,5 +107,12 @@ namespace CalriTor.MMF
         {
             throw new NotSupportedException("A mapped view has a fixed size");
         }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && m_view != null)
+                m_view.Dispose();
+            base.Dispose(disposing);
+        }
     }
 }

@@ -667,7 +667,8 @@ namespace CalriTor
             }
             catch (Exception e)
             {
-                e.ToString();
+                Request.RecordErrMsg("PSActScriptObj", String.Format("Failed to get the monitor list. [MachineID:{0}] {1}", compID, e.Message));
+                retval[String.Format("Failed to get the monitor list. [MachineID:{0}]", compID)] = null;
             }
             return retval;
         }
@@ -687,7 +688,8 @@ namespace CalriTor
             }
             catch (Exception e)
             {
-                e.ToString();
+                Request.RecordErrMsg("PSActScriptObj", String.Format("Failed to get the server list. [groupID:{0}] {1}", groupID, e.Message));
+                retval[String.Format("Failed to get the server list. [groupID:{0}]", groupID)] = null;
             }
             return retval;
         }
@@ -701,7 +703,7 @@ namespace CalriTor
             }
             catch (Exception e)
             {
-                e.ToString();
+                Request.RecordErrMsg("PSActScriptObj", String.Format("Failed to Acknowledge Alert. [Error ID:{0}; Acknowledge By:{1}] {2}", errID, ackedBy, e.Message));
             }
 
         }

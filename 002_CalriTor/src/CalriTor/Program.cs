@@ -112,8 +112,9 @@ namespace CalriTor {
 		private static void StartShutdown(bool bImmediateShutdown) {
 			//If we decide to do something fancier, make sure that we
 			//don't StartShutdown more than once in the case where we're shutting down naturally.  shuttingDownNotification.Set will throw an exception (ObjectDisposed) if the MMF is disposed.
-			if (shuttingDownNotification != null) {
-				shuttingDownNotification.Set();
+			EventWaitHandle notification = shuttingDownNotification;
+			if (notification != null) {
+				notification.Set();
 			}
 			shuttingDownNotification = null;
 			ReqRespDNClient.Request.ShutdownNotification();
@@ -496,8 +497,8 @@ namespace CalriTor {
                     string cmd = p.cmd;
 					origCmd = cmd;
 					int idxOfFirstPipe = cmd.IndexOf('|');
-					string cmdID = cmd.Substring(0, idxOfFirstPipe);
-					string cmdParams = cmd.Substring(idxOfFirstPipe + 1, cmd.Length - (idxOfFirstPipe + 1));
+					string cmdID = idxOfFirstPipe == -1 ? cmd : cmd.Substring(0, idxOfFirstPipe);
+					string cmdParams = idxOfFirstPipe == -1 ? "" : cmd.Substring(idxOfFirstPipe + 1, cmd.Length - (idxOfFirstPipe + 1));
 
 					//We can't use String.Split because parameters may contain delimiters which then are escaped
 					List<string> args = new List<string>();
@@ -512,7 +513,7 @@ namespace CalriTor {
 								inDoubleQuote = !inDoubleQuote;
 								break;
 							case ' ': case '\t': {
-									if (!inDoubleQuote && i > (start + 1)) {
+									if (!inDoubleQuote && i > start) {
 										args.Add(parameters.Substring(start, i - start));
 										start = i + 1;
 									}
@@ -521,7 +522,7 @@ namespace CalriTor {
 						}
 					}
 
-					if (i > start + 1) {
+					if (i > start) {
 						args.Add(parameters.Substring(start, i - start));
 					}
 
@@ -634,7 +635,7 @@ namespace CalriTor {
 				}
 
 				if (3 == playType) {
-					NAudio.Wave.WaveCallbackInfo callbackInfo = NAudio.Wave.WaveCallbackInfo.NewWindow();
+					NAudio.Wave.WaveCallbackInfo callbackInfo = NAudio.Wave.WaveCallbackInfo.FunctionCallback();
 					NAudio.Wave.IWavePlayer waveOut = null;
 					if (dev == 0) {
 						waveOut = new NAudio.Wave.DirectSoundOut(300);

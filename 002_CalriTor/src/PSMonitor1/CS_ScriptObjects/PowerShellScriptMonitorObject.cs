@@ -823,10 +823,14 @@ namespace CalriTor
 				string sEndKey = "</STAT>";
 				string sEchoStat = "";
 
-				// Crop out the nameSpace + beginning of response.
-				sEchoStat = Reply.Substring(Reply.IndexOf(sBeginKey) + sBeginKey.Length);
-				// Crop out the end of the response.
-				sRet = (MonitorStatusCodes)Convert.ToUInt16("0" + sEchoStat.Substring(0, sEchoStat.IndexOf(sEndKey)));
+				int nBegin = Reply.IndexOf(sBeginKey);
+				if (nBegin != -1 && Reply.IndexOf(sEndKey, nBegin) != -1)
+				{
+					// Crop out the nameSpace + beginning of response.
+					sEchoStat = Reply.Substring(nBegin + sBeginKey.Length);
+					// Crop out the end of the response.
+					sRet = (MonitorStatusCodes)Convert.ToUInt16("0" + sEchoStat.Substring(0, sEchoStat.IndexOf(sEndKey)));
+				}
 			}
 
 			return sRet;
@@ -885,7 +889,8 @@ namespace CalriTor
 			}
 			catch (Exception ex)
 			{
-				ex.ToString();
+				Request.RecordErrMsg("PSMonScriptObj", string.Format("Failed to get the monitor list. [MachineID:{0}] {1}", compID, ex.Message));
+				hashReturn[string.Format("Failed to get the monitor list. [MachineID:{0}]", compID)] = null;
 			}
 			return hashReturn;
 		}
@@ -916,7 +921,8 @@ namespace CalriTor
 			}
 			catch (Exception ex)
 			{
-				ex.ToString();
+				Request.RecordErrMsg("PSMonScriptObj", string.Format("Failed to get the server list. [groupID:{0}] {1}", groupID, ex.Message));
+				hashReturn[string.Format("Failed to get the server list. [groupID:{0}]", groupID)] = null;
 			}
 			
 			return hashReturn;

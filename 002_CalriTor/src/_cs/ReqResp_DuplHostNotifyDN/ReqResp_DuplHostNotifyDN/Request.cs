@@ -598,8 +598,8 @@ namespace ReqRespDNClient
         public static bool ValidateServerCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
         {
             // See https://docs.microsoft.com/en-us/dotnet/api/system.net.security.sslpolicyerrors?view=netframework-4.8
-            // This is a very targetted method. Name/certificate mismatches and chain errors are tolerated, a missing certificate is not
-            if ((sslPolicyErrors & ~(SslPolicyErrors.RemoteCertificateNameMismatch | SslPolicyErrors.RemoteCertificateChainErrors)) == SslPolicyErrors.None) 
+            // Only a certificate that is present, valid and issued for the host is accepted
+            if (sslPolicyErrors == SslPolicyErrors.None)
                 return true;
             RecordErrMsg("Certificate error", String.Format("{0}", sslPolicyErrors));
             return false; // will not send info
@@ -639,14 +639,21 @@ namespace ReqRespDNClient
                 {
                     LogFileMutex.WaitOne();
                 }
-                using (StreamWriter w = File.AppendText(Request.sLogFilePath))
+                try
                 {
-                    w.WriteLine(lineToLog);
-                    w.Flush();
+                    using (StreamWriter w = File.AppendText(Request.sLogFilePath))
+                    {
+                        w.WriteLine(lineToLog);
+                        w.Flush();
+                    }
                 }
-                if (null != LogFileMutex)
+                finally
                 {
-                    LogFileMutex.ReleaseMutex();
+                    if (null != LogFileMutex)
+                    {
+                        LogFileMutex.ReleaseMutex();
+                        LogFileMutex.Dispose();
+                    }
                 }
             }
             catch (Exception )
@@ -703,6 +710,7 @@ namespace ReqRespDNClient
                     {
                         sbStartedLogThread = true;
                         Thread logThread = new Thread(WriteToLogFileProc);
+                        logThread.IsBackground = true;
                         logThread.Start();
                     }
                 }
@@ -782,13 +790,13 @@ namespace ReqRespDNClient
                                             }
                                         }
                                     }
+                                    fi.Delete();
+                                    fi = new System.IO.FileInfo(Request.sLogFilePath + ".tmp");
+                                    fi.MoveTo(Request.sLogFilePath);
                                 }
                                 catch (Exception )
                                 {
                                 }
-                                fi.Delete();
-                                fi = new System.IO.FileInfo(Request.sLogFilePath + ".tmp");
-                                fi.MoveTo(Request.sLogFilePath);
                                 if (null != LogFileMutex)
                                 {
                                     LogFileMutex.ReleaseMutex();
@@ -894,10 +902,10 @@ namespace ReqRespDNClient
                     {
                         try
                         {
-                            RegistryKey childProtocol = protocols.OpenSubKey(protName, false);
+                            using (RegistryKey childProtocol = protocols.OpenSubKey(protName, false))
                             if(null != childProtocol)
                             {
-                                RegistryKey childProtocolClient = childProtocol.OpenSubKey(@"Client", false);
+                                using (RegistryKey childProtocolClient = childProtocol.OpenSubKey(@"Client", false))
                                 if (null != childProtocolClient)
                                 {
                                     var v = childProtocolClient.GetValue("Enabled");
