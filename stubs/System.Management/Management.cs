@@ -71,7 +71,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : System.ComponentModel.Component
     {
         private readonly ManagementScope m_scope;
         private readonly SelectQuery m_query;

@@ -84,6 +84,32 @@ namespace ProgramTests
             Assert.DoesNotContain("secret", log);
         }
 
+        [Fact]
+        public void DefaultLogFileKeepsEarlierRuns()
+        {
+            // Without /LOG, the log goes to the first writable folder; under Mono the first is "\TEMP" in the working folder
+            string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+            Directory.CreateDirectory(Path.Combine(dir, @"\TEMP"));
+            string log = Path.Combine(dir, @"\TEMP\SystemDetails_Log.txt");
+            File.WriteAllText(log, "a line of an earlier run\n");
+            string stdout;
+            Assert.Equal(1, ServiceFixture.RunProgram("ElviRex.exe", String.Format("/PORT={0} /COMPUTER=. /DOLOG", m_fixture.Port), "wmi.json", out stdout, dir));
+            Assert.StartsWith("a line of an earlier run\n", File.ReadAllText(log));
+            Assert.Contains("**** Starting ElviRex on", File.ReadAllText(log));
+        }
+
+        [Fact]
+        public void AntivirusLogWithoutDefinitionLinesStillEndsTheProductCheck()
+        {
+            // The v10 product's service log, read by its UNC name (a plain file name here), holds no definition lines
+            string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+            File.WriteAllText(Path.Combine(dir, String.Format(@"\\{0}\\VIPRE Business\Logs\EnterpriseService.log", Environment.MachineName)), "service started\n");
+            string log = Path.Combine(dir, "scan.log");
+            string stdout;
+            Assert.Equal(0, ServiceFixture.RunProgram("ElviRex.exe", String.Format("/HOST=http://127.0.0.1 /PORT={0} /COMPUTER=. /CID=11 /LOG=\"{1}\"", m_fixture.Port, log), "wmi.json", out stdout, dir));
+            Assert.Contains("AV: ZENVIVIO Antivirus Business v10 ", File.ReadAllText(log));
+        }
+
         [Theory]
         [InlineData("/PORT={0}", "wmi.json", 1)]                           // no /HOST
         [InlineData("/HOST=http://127.0.0.1", "wmi.json", 6)]               // no /PORT

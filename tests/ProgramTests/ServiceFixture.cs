@@ -63,11 +63,13 @@ namespace ProgramTests
             throw new Xunit.Sdk.XunitException("The helper's log has no line with: " + text);
         }
 
-        // Runs one of the programs under Mono and returns its exit code
-        public static int RunProgram(string exe, string arguments, string wmiData, out string stdout)
+        // Runs one of the programs under Mono (in workDir, when given) and returns its exit code
+        public static int RunProgram(string exe, string arguments, string wmiData, out string stdout, string workDir = null)
         {
             ProcessStartInfo psi = new ProcessStartInfo("mono", String.Format("\"{0}\" {1}", Path.Combine(Dir, exe), arguments));
             psi.UseShellExecute = false;
+            if (workDir != null)
+                psi.WorkingDirectory = workDir;
             psi.RedirectStandardOutput = true;
             psi.EnvironmentVariables.Remove("WMI_STANDIN_DATA");
             if (wmiData != null)

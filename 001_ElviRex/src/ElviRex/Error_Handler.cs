@@ -17,11 +17,11 @@ namespace ElviRex
         {
             if (itemValue.IndexOf("0x") != -1)
             {
-                complete_code = itemValue.Substring(itemValue.IndexOf("0x") + 2, 8);
+                complete_code = itemValue.Substring(itemValue.IndexOf("0x") + 2, Math.Min(8, itemValue.Length - (itemValue.IndexOf("0x") + 2)));
             }
             else if (itemValue.IndexOf(" 8") != -1)
             {
-                complete_code = itemValue.Substring(itemValue.IndexOf(" 8") + 1, 8);
+                complete_code = itemValue.Substring(itemValue.IndexOf(" 8") + 1, Math.Min(8, itemValue.Length - (itemValue.IndexOf(" 8") + 1)));
             }
             else
             {

@@ -15,7 +15,7 @@ namespace ElviRex
             {
                 try
                 {
-                    if (System.Environment.MachineName != requestedComp)
+                    if (!string.Equals(System.Environment.MachineName, requestedComp, StringComparison.OrdinalIgnoreCase))
                     {
                         ManagementPath thePath = new ManagementPath(string.Format(@"\\{0}\root\cimv2",requestedComp));
 
@@ -78,8 +78,10 @@ namespace ElviRex
             // Select Query from WMIConnection
             try
             {
-                ManagementObjectSearcher moSearch = new ManagementObjectSearcher(wmiConnection, new SelectQuery(wmiObj));
-                query = moSearch.Get();
+                using (ManagementObjectSearcher moSearch = new ManagementObjectSearcher(wmiConnection, new SelectQuery(wmiObj)))
+                {
+                    query = moSearch.Get();
+                }
             }
             catch (Exception ex)
             {

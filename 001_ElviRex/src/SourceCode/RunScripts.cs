@@ -83,6 +83,7 @@ namespace ElviRex
         private string runAsPassword = "";
         private static System.Timers.Timer dropDeadTimer = null;
         private static System.Timers.Timer sendDataTimer = null;
+        private static object sendDataLock = new object();
         public bool blHost2;
         private ManagementScope wmiConnection;
         private Process parentProcess;
@@ -116,8 +117,11 @@ namespace ElviRex
                     DoAllChecks();
                 }
 
-                PutParametersUsingTicket2();
-                sendDataTimer.Stop();
+                lock (sendDataLock)
+                {
+                    sendDataTimer.Stop();
+                    PutParametersUsingTicket2();
+                }
                 dropDeadTimer.Stop();
                 CloseApp2(ExitCode.EXIT_CODE_GOOD);
             }
@@ -636,7 +640,7 @@ namespace ElviRex
            
             try
             {
-                fwMgr = (NetFwTypeLib.INetFwMgr)Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FwMgr"));
+                fwMgr = (NetFwTypeLib.INetFwMgr)Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FwMgr", requestedComp));
                
                 lock (globalLock)
                 {
@@ -1553,12 +1557,14 @@ namespace ElviRex
                 Constants.Logging("NORMAL:", null, String.Format("Starting Drop Dead Timer on {0} RunTime={1} mins",
                     requestedComp.ToUpper(), (buffer1 / 1000 / 60)), Constants.logToFile);
 
-                sendDataTimer = new System.Timers.Timer(buffer1 - 60000);
+                // a minute before the drop dead timer, or half way through a run of a minute or less
+                uint sendDataTime = buffer1 > 60000 ? buffer1 - 60000 : buffer1 / 2;
+                sendDataTimer = new System.Timers.Timer(sendDataTime);
                 sendDataTimer.Elapsed += new ElapsedEventHandler(SendData_Elapsed);
                 sendDataTimer.Start();
 
                 Constants.Logging("NORMAL:", null, String.Format("Starting Send Data Timer on {0} RunTime={1} mins",
-                    requestedComp.ToUpper(), ((buffer1 - 60000) / 1000 / 60)), Constants.logToFile);
+                    requestedComp.ToUpper(), (sendDataTime / 1000 / 60)), Constants.logToFile);
 
                 startDate = DateTime.Now;
             }
@@ -1590,11 +1596,16 @@ namespace ElviRex
         {
             try
             {
-                PutParametersUsingTicket2();
-                sendDataTimer.Close();
-                CloseApp2(ExitCode.EXIT_CODE_DATA_INCOMPLETE);
-                Constants.Logging("NORMAL:", null, String.Format("#### SendData_Elapsed Data Sent Incomplete Data for {0}. [{1}]",
-                    requestedComp.ToUpper(), GetTimerValue()), Constants.logToFile);
+                lock (sendDataLock)
+                {
+                    if (!sendDataTimer.Enabled)
+                        return;     // the main thread has sent the data
+                    PutParametersUsingTicket2();
+                    sendDataTimer.Close();
+                    Constants.Logging("NORMAL:", null, String.Format("#### SendData_Elapsed Data Sent Incomplete Data for {0}. [{1}]",
+                        requestedComp.ToUpper(), GetTimerValue()), Constants.logToFile);
+                    CloseApp2(ExitCode.EXIT_CODE_DATA_INCOMPLETE);
+                }
             }
             catch (Exception exc)
             {

@@ -523,43 +523,47 @@ namespace ElviRex
 
                         _temp_SubKeyPath = GetRegistryKeyValue2(regKeyLocation, regValueName5, machineName, is64bit);
 
-                        System.IO.StreamReader file = new System.IO.StreamReader(BuildIniFileAddress(_temp_SubKeyPath + _regValueName4));
-
-                        string _line = "";
-                        while ((_line = file.ReadLine()) != null)
+                        using (System.IO.StreamReader file = new System.IO.StreamReader(BuildIniFileAddress(_temp_SubKeyPath + _regValueName4)))
                         {
-                            if (_line.LastIndexOf(analog_string1) > 0)
+                            string _line = "";
+                            while ((_line = file.ReadLine()) != null)
                             {
-                                _line1 = _line;
-                            }
-                            if (_line.LastIndexOf(analog_string2) > 0)
-                            {
-                                _line2 = _line;
+                                if (_line.LastIndexOf(analog_string1) > 0)
+                                {
+                                    _line1 = _line;
+                                }
+                                if (_line.LastIndexOf(analog_string2) > 0)
+                                {
+                                    _line2 = _line;
+                                }
                             }
                         }
 
-                        // VIPREIRUSDEF - EN-3.03.15265.dat (2016-03-30) -> 3.15.265-12172
-                        string build = _line1.Substring(_line1.LastIndexOf("EN-") + 3);
-
-                        string buildfinal = build.Substring(0, build.Length - 1) + "-" + build.Substring(build.Length - 1);
-
-                        build = build.Substring(0, build.Length - 1);
-
-                        string defini = _line2.Substring(_line2.LastIndexOf("<")).Replace("<", "").Replace(">.", "");
-                        newAntiVirus.virus_update_id = build + "-" + defini;
-
-                        DirectoryInfo dir = new DirectoryInfo(BuildIniFileAddress(_temp_SubKeyPath + _regValueName4_B));
-                        FileInfo[] files = dir.GetFiles("*" + buildfinal + "*.sgn");
-
-                        int count = 0;
-                        foreach (FileInfo file1 in files)
+                        if (_line1 != "" && _line2 != "")
                         {
-                            count += 1;
-                        }
-                        if (count == 1)
-                        {
-                            DateTime fileDate = File.GetLastWriteTime(dir.ToString() + files[0].ToString());
-                            newAntiVirus.virus_update_date = fileDate.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss");
+                            // VIPREIRUSDEF - EN-3.03.15265.dat (2016-03-30) -> 3.15.265-12172
+                            string build = _line1.Substring(_line1.LastIndexOf("EN-") + 3);
+
+                            string buildfinal = build.Substring(0, build.Length - 1) + "-" + build.Substring(build.Length - 1);
+
+                            build = build.Substring(0, build.Length - 1);
+
+                            string defini = _line2.Substring(_line2.LastIndexOf("<")).Replace("<", "").Replace(">.", "");
+                            newAntiVirus.virus_update_id = build + "-" + defini;
+
+                            DirectoryInfo dir = new DirectoryInfo(BuildIniFileAddress(_temp_SubKeyPath + _regValueName4_B));
+                            FileInfo[] files = dir.GetFiles("*" + buildfinal + "*.sgn");
+
+                            int count = 0;
+                            foreach (FileInfo file1 in files)
+                            {
+                                count += 1;
+                            }
+                            if (count == 1)
+                            {
+                                DateTime fileDate = File.GetLastWriteTime(dir.ToString() + files[0].ToString());
+                                newAntiVirus.virus_update_date = fileDate.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss");
+                            }
                         }
                     }
 
@@ -630,18 +634,19 @@ namespace ElviRex
                         newAntiVirus.product_name = regValueName1;
                         newAntiVirus.edition_name = regValueName2;
 
-                        System.IO.StreamReader _file = new System.IO.StreamReader(BuildIniFileAddress(_regValueName4));
-
-                        string _line = "";
-                        while ((_line = _file.ReadLine()) != null)
+                        using (System.IO.StreamReader _file = new System.IO.StreamReader(BuildIniFileAddress(_regValueName4)))
                         {
-                            if (_line.LastIndexOf(analog_string1) > 0)
+                            string _line = "";
+                            while ((_line = _file.ReadLine()) != null)
                             {
-                                _line1 = _line;
-                            }
-                            if (_line.LastIndexOf(analog_string2) > 0)
-                            {
-                                _line2 = _line;
+                                if (_line.LastIndexOf(analog_string1) > 0)
+                                {
+                                    _line1 = _line;
+                                }
+                                if (_line.LastIndexOf(analog_string2) > 0)
+                                {
+                                    _line2 = _line;
+                                }
                             }
                         }
 
@@ -1337,7 +1342,7 @@ namespace ElviRex
             ZenvivioXMLData xmlData = new ZenvivioXMLData();
             try
             {
-                using (System.Xml.XmlReader reader = System.Xml.XmlReader.Create(new System.IO.StreamReader(BuildIniFileAddress(file), Encoding.GetEncoding("ISO-8859-9"))))
+                using (System.Xml.XmlReader reader = System.Xml.XmlReader.Create(new System.IO.StreamReader(BuildIniFileAddress(file), Encoding.GetEncoding("ISO-8859-9")), new System.Xml.XmlReaderSettings { CloseInput = true }))
                 {
                     while (reader.Read())
                     {
@@ -1537,7 +1542,10 @@ namespace ElviRex
                     value = new byte[1024]; // dummy value for getting the actual size
                     RegQueryValueEx(registryKeyHandle, regValueName, 0, ref pvtype, value, ref encryptedDataSize);
                     value = new Byte[encryptedDataSize];
-                    RegQueryValueEx(registryKeyHandle, regValueName, 0, ref pvtype, value, ref encryptedDataSize);
+                    if (RegQueryValueEx(registryKeyHandle, regValueName, 0, ref pvtype, value, ref encryptedDataSize) != 0)
+                    {
+                        value = null;   // the value is missing
+                    }
                 }
             }
             catch (Exception ex)
@@ -1596,7 +1604,10 @@ namespace ElviRex
                     value = new byte[1024]; // dummy value for getting the actual size
                     RegQueryValueEx(registryKeyHandle, regValueName, 0, ref pvtype, value, ref encryptedDataSize);
                     value = new Byte[encryptedDataSize];
-                    RegQueryValueEx(registryKeyHandle, regValueName, 0, ref pvtype, value, ref encryptedDataSize);
+                    if (RegQueryValueEx(registryKeyHandle, regValueName, 0, ref pvtype, value, ref encryptedDataSize) != 0)
+                    {
+                        value = null;   // the value is missing
+                    }
                 }
 
             }
@@ -1794,7 +1805,8 @@ namespace ElviRex
                 //DateGrabbed came back as nothing when not installed from old code so we are putting this check in place here to behave the same way.
                 if ((newAntiVirus.service_status != NOT_INSTALLED) && (newAntiVirus.virus_update_date != ""))
                 {
-                    DateTime _goodDate = Convert.ToDateTime(goodAntiVirus.virus_update_date);
+                    DateTime _goodDate;
+                    DateTime.TryParse(goodAntiVirus.virus_update_date, out _goodDate);    // MinValue when it can't be read
                     DateTime _newDate = Convert.ToDateTime(newAntiVirus.virus_update_date);
 
                     if (_goodDate != DateTime.MinValue)
@@ -1813,7 +1825,7 @@ namespace ElviRex
                 }
             } catch (Exception ex)
             {
-                ex.ToString();
+                Constants.Logging("ERROR:", ex, "ElviRex -> AntiVirusInforamtion Exception Error CompareAVOutput", Constants.logToFile);
             }
         }
        
@@ -1834,7 +1846,7 @@ namespace ElviRex
             }
             catch (Exception ex)
             {
-                ex.ToString();
+                Constants.Logging("ERROR:", ex, "ElviRex -> AntiVirusInforamtion Exception Error CompareGoodAVProdWithWinAVProdOutput", Constants.logToFile);
             }
         }
     }

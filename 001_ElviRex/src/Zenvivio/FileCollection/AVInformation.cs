@@ -33,7 +33,7 @@ namespace ElviRex {
             get {
                 bool result = false;
                 if (System.Convert.ToDateTime(virus_update_date)
-                            <= System.DateTime.Today.AddHours(-36)) {
+                            <= System.DateTime.Now.AddHours(-36)) {
                     result = true;
                 }
                 return result;

@@ -213,7 +213,7 @@ namespace ElviRex
                         try
                         {
                             // make sure we can write
-                            StreamWriter file_test = new StreamWriter(sd);
+                            StreamWriter file_test = new StreamWriter(sd, true);
                             file_test.Close();
                             file_test.Dispose();
 
