@@ -108,11 +108,11 @@ namespace CalriTor
                     {
                         if (attribute.Name.ToUpper() == "ID")
                         {
-                            id = attribute.Value.ToString();
+                            id = attribute.Value;
                         }
                         else
                         {
-                            fields.Add(attribute.Name.ToString(), attribute.Value.ToString());
+                            fields.Add(attribute.Name, attribute.Value);
                         }
                     }
 

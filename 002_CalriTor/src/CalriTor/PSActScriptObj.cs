@@ -31,7 +31,7 @@ namespace CalriTor
                     serverNameOrKey, ct.ToString()));
             }
             String data = "";
-            if (!req.SendRequest((uint)RID_GET_CREDENTIALS_OBJ_FOR_SCRIPT,
+            if (!req.SendRequest(RID_GET_CREDENTIALS_OBJ_FOR_SCRIPT,
                 String.Format("<KEY>{0}</KEY><CTYPE>{1}</CTYPE><MID>{2}</MID>",
                     SecurityElement.Escape(serverNameOrKey), ct.ToString(), monID), ref data, ref rc, true, "PSMonScriptObj"))
             {
@@ -77,7 +77,7 @@ namespace CalriTor
                     serverNameOrKey, ct.ToString()));
             }
             String data = "";
-            if (!req.SendRequest((uint)RID_GET_CREDENTIALS_FOR_SCRIPT,
+            if (!req.SendRequest(RID_GET_CREDENTIALS_FOR_SCRIPT,
                 String.Format("<KEY>{0}</KEY><CTYPE>{1}</CTYPE><MID>{2}</MID>",
                     SecurityElement.Escape(serverNameOrKey), ct.ToString(), monID), ref data, ref rc, true, "PSMonScriptObj"))
             {
@@ -289,7 +289,7 @@ namespace CalriTor
                 Request.RecordErrMsg("PSMonScriptObj", String.Format("Setting Custom Value for CustomProp. [CID:{0}; NAME:{1}; DATA:{2}]", computerID, propName, data));
             }
 
-            if (!req.SendRequest((uint)RID_SET_CUSTOM_PROP, String.Format("<TYPE>C</TYPE><ID>{0}</ID><NAME>{1}</NAME><VAL>{2}</VAL>", computerID, SecurityElement.Escape(propName), SecurityElement.Escape(propVal)), ref data, ref rc, true, "PSActScriptObj"))
+            if (!req.SendRequest(RID_SET_CUSTOM_PROP, String.Format("<TYPE>C</TYPE><ID>{0}</ID><NAME>{1}</NAME><VAL>{2}</VAL>", computerID, SecurityElement.Escape(propName), SecurityElement.Escape(propVal)), ref data, ref rc, true, "PSActScriptObj"))
             {
                 Request.RecordErrMsg("PSMonScriptObj", String.Format("Failed to Set Custom Value for CustomProp. [CID:{0}; NAME:{1}; VAL:{2}; RETURN CODE:{3}; DATA:{4}]", computerID, propName, propVal, rc, data));
             }
@@ -316,7 +316,7 @@ namespace CalriTor
                 Request.RecordErrMsg("PSMonScriptObj", String.Format("Setting Status for Monitor. [MONID:{0}; STATUS:{1}; DATA:{2}]", monitorID, (System.Int16)monStatus, data));
             }
 
-            if (!req.SendRequest((uint)RID_SET_MONITOR_STATUS, String.Format("<MID>{0}</MID><STAT>{1}</STAT><DESC>{2}</DESC><CALLER>{3}</CALLER><CALLERID>{4}</CALLERID>", monitorID, (System.Int16)monStatus, SecurityElement.Escape(statusText), SecurityElement.Escape(caller), monID), ref data, ref rc, true, "PSActScriptObj"))
+            if (!req.SendRequest(RID_SET_MONITOR_STATUS, String.Format("<MID>{0}</MID><STAT>{1}</STAT><DESC>{2}</DESC><CALLER>{3}</CALLER><CALLERID>{4}</CALLERID>", monitorID, (System.Int16)monStatus, SecurityElement.Escape(statusText), SecurityElement.Escape(caller), monID), ref data, ref rc, true, "PSActScriptObj"))
             {
                 Request.RecordErrMsg("PSMonScriptObj", String.Format("Failed to Set Status for Monitor. [MONID:{0}; STATUS:{1}; STATUSTEXT:{2}; RETURN CODE:{3}; DATA:{4}]", monitorID, (System.Int16)monStatus, statusText, rc, data));
             }
@@ -386,7 +386,7 @@ namespace CalriTor
             string data = "";
             Request.rrCode rc = Request.rrCode.S_SUCCESS;
 
-            if (!req.SendRequest((uint)RID_RUN_ACTION, String.Format("<TARGET_ACTION_ID>{0}</TARGET_ACTION_ID><TARGET_ACTION_VARIABLES>{1}</TARGET_ACTION_VARIABLES>", actionID, m_varsXML), ref data, ref rc, true, "PSActScriptObj"))
+            if (!req.SendRequest(RID_RUN_ACTION, String.Format("<TARGET_ACTION_ID>{0}</TARGET_ACTION_ID><TARGET_ACTION_VARIABLES>{1}</TARGET_ACTION_VARIABLES>", actionID, m_varsXML), ref data, ref rc, true, "PSActScriptObj"))
             {
                 Request.RecordErrMsg("PSActScriptObj", String.Format("Action {0} failed to run.  Return code: {1}", actionID, rc));
             }
@@ -399,7 +399,7 @@ namespace CalriTor
             string data = "";
             Request.rrCode rc = Request.rrCode.S_SUCCESS;
 
-            if (!req.SendRequest((uint)RID_RUN_MONITOR, String.Format("<MonitorID>{0}</MonitorID>", monitorID), ref data, ref rc, true, "PSActScriptObj"))
+            if (!req.SendRequest(RID_RUN_MONITOR, String.Format("<MonitorID>{0}</MonitorID>", monitorID), ref data, ref rc, true, "PSActScriptObj"))
             {
                 Request.RecordErrMsg("PSActScriptObj", String.Format("Monitor {0} failed to run.  Return code: {1}", monitorID, rc));
             }
@@ -416,7 +416,7 @@ namespace CalriTor
                 Request.RecordErrMsg("PSActScriptObj", String.Format("Sending Email [To: {0}; FROM: {1}]", toAddress, fromAddress));
             }
 
-            if (!req.SendRequest((uint)RID_SEND_EMAIL, String.Format("<TO>{0}</TO><FROM>{1}</FROM><SUBJECT>{2}</SUBJECT><BODY>{3}</BODY>", SecurityElement.Escape(toAddress), SecurityElement.Escape(fromAddress), SecurityElement.Escape(emailSubject), SecurityElement.Escape(emailBody)), ref data, ref rc, true, "PSActScriptObj"))
+            if (!req.SendRequest(RID_SEND_EMAIL, String.Format("<TO>{0}</TO><FROM>{1}</FROM><SUBJECT>{2}</SUBJECT><BODY>{3}</BODY>", SecurityElement.Escape(toAddress), SecurityElement.Escape(fromAddress), SecurityElement.Escape(emailSubject), SecurityElement.Escape(emailBody)), ref data, ref rc, true, "PSActScriptObj"))
             {
                 Request.RecordErrMsg("PSActScriptObj", String.Format("Failed to Send Email from SendMail (act) [TO:{0}; FROM:{1}; RETURN CODE:{2}]", toAddress, fromAddress, rc.ToString()));
             }
@@ -443,7 +443,7 @@ namespace CalriTor
                 Request.RecordErrMsg("PSActScriptObj", String.Format("Getting Inventory Value. [PropID:{0}; CompID:{1}]", propertyID, computerID));
             }
 
-            if (!req.SendRequest((uint)RID_SIMPLE_GET_PROP_FOR_SERVER, String.Format("<PID>{0}</PID><CID>{1}</CID>", propertyID, computerID), ref data, ref rc, true, "PSActScriptObj"))
+            if (!req.SendRequest(RID_SIMPLE_GET_PROP_FOR_SERVER, String.Format("<PID>{0}</PID><CID>{1}</CID>", propertyID, computerID), ref data, ref rc, true, "PSActScriptObj"))
             {
                 Request.RecordErrMsg("PSActScriptObj", String.Format("Failed to Get Inventory Value. [PropID:{0}; CompID:{1}; RETURN CODE:{2}; DATA:{3}]", propertyID, computerID, rc, data));
             }
@@ -463,8 +463,7 @@ namespace CalriTor
         {
             get
             {
-                string keyName = "CurrentValue";
-                return Retrive_ScriptRows_Data2(keyName);
+                return Retrive_ScriptRows_Data2("CurrentValue");
             }
         }
 
@@ -472,8 +471,7 @@ namespace CalriTor
         {
             get
             {
-                string keyName = "Extra1";
-                return Retrive_ScriptRows_Data2(keyName);
+                return Retrive_ScriptRows_Data2("Extra1");
             }
         }
 
@@ -481,8 +479,7 @@ namespace CalriTor
         {
             get
             {
-                string keyName = "Extra2";
-                return Retrive_ScriptRows_Data2(keyName);
+                return Retrive_ScriptRows_Data2("Extra2");
             }
         }
 
@@ -490,8 +487,7 @@ namespace CalriTor
         {
             get
             {
-                string keyName = "Item";
-                return Retrive_ScriptRows_Data2(keyName);
+                return Retrive_ScriptRows_Data2("Item");
             }
         }
 
@@ -500,8 +496,7 @@ namespace CalriTor
         {
             get
             {
-                string keyName = "ItemType";
-                return Retrive_ScriptRows_Data2(keyName);
+                return Retrive_ScriptRows_Data2("ItemType");
             }
         }
 
@@ -509,8 +504,7 @@ namespace CalriTor
         {
             get
             {
-                string keyName = "LimitValue";
-                return Retrive_ScriptRows_Data2(keyName);
+                return Retrive_ScriptRows_Data2("LimitValue");
             }
         }
 
@@ -518,8 +512,7 @@ namespace CalriTor
         {
             get
             {
-                string keyName = "State";
-                return Retrive_ScriptRows_Data2(keyName);
+                return Retrive_ScriptRows_Data2("State");
             }
         }
 
@@ -591,8 +584,7 @@ namespace CalriTor
         {
             get
             {
-                Conversion c = new Conversion();
-                return c.Time_tToDateTime(ackedTime);
+                return new Conversion().Time_tToDateTime(ackedTime);
             }
         }
 
@@ -635,7 +627,7 @@ namespace CalriTor
                 Request.RecordErrMsg("PSActScriptObj", String.Format("Custom Prop Request {0}; CUSTPROPNAME:{1}]", requestStr, custPropName));
             }
 
-            if (!req.SendRequest((uint)RID_GET_CUSTOM_PROP, sendStr, ref data, ref rc, true, "PSActScriptObj"))
+            if (!req.SendRequest(RID_GET_CUSTOM_PROP, sendStr, ref data, ref rc, true, "PSActScriptObj"))
             {
                 Request.RecordErrMsg("PSActScriptObj", String.Format("Failed to Get Custom Value for CustomProp. [{0}; CUSTPROPNAME:{1}; RETURN CODE:{2}]", requestStr, custPropName, rc));
             }
@@ -715,7 +707,7 @@ namespace CalriTor
             Request.rrCode rc = Request.rrCode.S_SUCCESS;
             Request req = new Request();
 
-            if (!req.SendRequest((uint)RID_TO_LOG, String.Format("<MSG>{0}</MSG>", SecurityElement.Escape(logValue)), ref data, ref rc, true, "PSActScriptObj"))
+            if (!req.SendRequest(RID_TO_LOG, String.Format("<MSG>{0}</MSG>", SecurityElement.Escape(logValue)), ref data, ref rc, true, "PSActScriptObj"))
             {
                 Request.RecordErrMsg("PSActScriptObj", String.Format("Failed to send Action ToLog to Service. [MONID:{0}; RETURN CODE:{1}]", MonID, rc));
             }

@@ -47,7 +47,7 @@ namespace CalriTor
                 int major = 0;
                 if (int.TryParse(version.Trim().Split('.')[0], out major))
                 {
-                    mask |= (uint)1 << major;
+                    mask |= 1u << major;
                 }
             }
             return mask;

@@ -231,9 +231,7 @@ namespace CalriTor
 				foreach (char c in m_userPasswordMightBeBlank)
 					pwd.AppendChar(c);
 
-				PSCredential retval = new PSCredential(user, pwd);
-
-				return retval;
+				return new PSCredential(user, pwd);
 			}
 		}
 		
@@ -364,7 +362,7 @@ namespace CalriTor
 			arch.ReadFromArchive("SKIPIMPERSONATE", ref iSkipImpersonate, 0);
 
 			UInt32 iVarCount = 0;
-			arch.ReadFromArchive("VARCOUNT", ref iVarCount, (UInt32)0);
+			arch.ReadFromArchive("VARCOUNT", ref iVarCount, 0);
 			for (UInt32 ivCTR = 0; ivCTR < iVarCount; ivCTR++)
 			{
 				string varName = "";

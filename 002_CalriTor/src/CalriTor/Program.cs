@@ -158,7 +158,6 @@ namespace CalriTor {
 
 		static void Main(string[] args) {
 			try {
-				Program instance = new Program();
 				AppDomain.CurrentDomain.SetThreadPrincipal(new WindowsPrincipal(WindowsIdentity.GetCurrent()));
 				AppDomain.CurrentDomain.SetPrincipalPolicy(PrincipalPolicy.WindowsPrincipal);
 				DateTime dtInitStart = DateTime.Now;
@@ -502,19 +501,18 @@ namespace CalriTor {
 
 					//We can't use String.Split because parameters may contain delimiters which then are escaped
 					List<string> args = new List<string>();
-					string parameters = cmdParams;
 					int start = 0;
 					int i = 0;
-					int len = parameters.Length; // Avoid bounds check
+					int len = cmdParams.Length; // Avoid bounds check
 					bool inDoubleQuote = false;
 					for (; i != len; i++) {
-						switch (parameters[i]) {
+						switch (cmdParams[i]) {
 							case '"':
 								inDoubleQuote = !inDoubleQuote;
 								break;
 							case ' ': case '\t': {
 									if (!inDoubleQuote && i > start) {
-										args.Add(parameters.Substring(start, i - start));
+										args.Add(cmdParams.Substring(start, i - start));
 										start = i + 1;
 									}
 									break;
@@ -523,7 +521,7 @@ namespace CalriTor {
 					}
 
 					if (i > start) {
-						args.Add(parameters.Substring(start, i - start));
+						args.Add(cmdParams.Substring(start, i - start));
 					}
 
 					CommandLine.Utility.Arguments CommandLine = new CommandLine.Utility.Arguments(args.ToArray());

@@ -456,7 +456,7 @@ namespace ReqRespDNClient
                     request.KeepAlive = false;
                     request.Method = "GET"; 
                     request.Timeout = 30000;
-                    if ((uint)RID_PING_HOST == requestID || (uint)RID_SECURE_PING_HOST == requestID)
+                    if (RID_PING_HOST == requestID || RID_SECURE_PING_HOST == requestID)
                     {
                         request.Timeout = 5000;       // Faster to timeout in a host ping
                     }
@@ -464,7 +464,7 @@ namespace ReqRespDNClient
                     {
                         request.Method = "POST";
                         request.ContentType = "application/octet-stream";
-                        request.ContentLength = ((long)outBytes.Length);
+                        request.ContentLength = outBytes.Length;
                     }
                     if (sessionIDToLocalService != null && sessionIDToLocalService.Length > 0)
                     {
@@ -503,7 +503,7 @@ namespace ReqRespDNClient
                             // Poll for the result of a long running transaction
                             if (retCode == rrCode.E_LONG_RUNNING_TXN)
                             {
-                                if ((uint)40 == requestID) // already a result request, let the caller poll
+                                if (RID_GET_LONG_RUNNING_TXN_RESULT == requestID) // already a result request, let the caller poll
                                 {
                                     return true;
                                 }
@@ -518,7 +518,7 @@ namespace ReqRespDNClient
                                     }
                                     asyncReqIdStart += 12; // go past <ASYNCREQID> last 12 chars
                                     string asyncreqid = returnedData.Substring(asyncReqIdStart, asyncReqIdEnd - asyncReqIdStart);
-                                    SendRequest((uint)RID_GET_LONG_RUNNING_TXN_RESULT, string.Format("<ASYNCREQID>{0}</ASYNCREQID>", asyncreqid), ref returnedData, ref retCode, true, caller);
+                                    SendRequest(RID_GET_LONG_RUNNING_TXN_RESULT, string.Format("<ASYNCREQID>{0}</ASYNCREQID>", asyncreqid), ref returnedData, ref retCode, true, caller);
                                 } while (retCode == rrCode.E_LONG_RUNNING_TXN);
                             }
 
@@ -530,7 +530,7 @@ namespace ReqRespDNClient
                             }
 
                             // Extract Session ID from login request
-                            if ((uint)retCode == 0 && requestID == (uint)RID_CLIENT_LOGIN)
+                            if (retCode == rrCode.S_SUCCESS && requestID == RID_CLIENT_LOGIN)
                             {
                                 int sidStart = returnedData.IndexOf("<SID>");
                                 int sidEnd = returnedData.IndexOf("</SID>");
@@ -822,9 +822,8 @@ namespace ReqRespDNClient
                             w.Flush();
                         }
                     }
-                    catch (Exception ex2)
+                    catch (Exception )
                     {
-                        var bogusStatement = ex2.Message;
                     }
                     if (null != LogFileMutex)
                     {
