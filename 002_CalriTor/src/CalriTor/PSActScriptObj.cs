@@ -240,7 +240,7 @@ namespace CalriTor
             arch.ReadFromArchive("skipImpersonate", ref bSkipImpersonate, 0);
         }
 
-        private string Retrive_ScriptRows_Data(string keyName, int index)
+        private string Retrieve_ScriptRows_Data(string keyName, int index)
         {
             string nameVal = "";
             Dictionary<string, string> tempDict = null;
@@ -257,7 +257,7 @@ namespace CalriTor
             return nameVal;
         }
 
-        private System.Array Retrive_ScriptRows_Data2(string keyName)
+        private System.Array Retrieve_ScriptRows_Column(string keyName)
         {
             List<string> nameValList = new List<string>();
             string nameVal = "";
@@ -463,7 +463,7 @@ namespace CalriTor
         {
             get
             {
-                return Retrive_ScriptRows_Data2("CurrentValue");
+                return Retrieve_ScriptRows_Column("CurrentValue");
             }
         }
 
@@ -471,7 +471,7 @@ namespace CalriTor
         {
             get
             {
-                return Retrive_ScriptRows_Data2("Extra1");
+                return Retrieve_ScriptRows_Column("Extra1");
             }
         }
 
@@ -479,7 +479,7 @@ namespace CalriTor
         {
             get
             {
-                return Retrive_ScriptRows_Data2("Extra2");
+                return Retrieve_ScriptRows_Column("Extra2");
             }
         }
 
@@ -487,7 +487,7 @@ namespace CalriTor
         {
             get
             {
-                return Retrive_ScriptRows_Data2("Item");
+                return Retrieve_ScriptRows_Column("Item");
             }
         }
 
@@ -496,7 +496,7 @@ namespace CalriTor
         {
             get
             {
-                return Retrive_ScriptRows_Data2("ItemType");
+                return Retrieve_ScriptRows_Column("ItemType");
             }
         }
 
@@ -504,7 +504,7 @@ namespace CalriTor
         {
             get
             {
-                return Retrive_ScriptRows_Data2("LimitValue");
+                return Retrieve_ScriptRows_Column("LimitValue");
             }
         }
 
@@ -512,7 +512,7 @@ namespace CalriTor
         {
             get
             {
-                return Retrive_ScriptRows_Data2("State");
+                return Retrieve_ScriptRows_Column("State");
             }
         }
 

@@ -161,19 +161,19 @@ namespace CalriTor {
 				AppDomain.CurrentDomain.SetThreadPrincipal(new WindowsPrincipal(WindowsIdentity.GetCurrent()));
 				AppDomain.CurrentDomain.SetPrincipalPolicy(PrincipalPolicy.WindowsPrincipal);
 				DateTime dtInitStart = DateTime.Now;
-				string sInitError = "";
+				string sInitInfo = "";
 
-				string formatString1 = "CLR: {0}, Runtime: .NET Framework 2/3.5, PowerShell versions: {1}, " + (-1 != coInitSecurityRetVal ? String.Format("CoInitSec: {0}, ", coInitSecurityRetVal.ToString("X")) : "");
+				string initFormat = "CLR: {0}, Runtime: .NET Framework 2/3.5, PowerShell versions: {1}, " + (-1 != coInitSecurityRetVal ? String.Format("CoInitSec: {0}, ", coInitSecurityRetVal.ToString("X")) : "");
 				WindowsIdentity wi = WindowsIdentity.GetCurrent();
-				sInitError += String.Format(formatString1 + "running as {2}, ", Environment.Version.ToString(), PowerShell.GetSupportedPowerShellVersions(), wi.Name);
-				sInitError += String.Format("TS:{0}, ", (DateTime.Now - dtInitStart).Seconds);
-				Trace.WriteLine(sInitError);
+				sInitInfo += String.Format(initFormat + "running as {2}, ", Environment.Version.ToString(), PowerShell.GetSupportedPowerShellVersions(), wi.Name);
+				sInitInfo += String.Format("TS:{0}, ", (DateTime.Now - dtInitStart).Seconds);
+				Trace.WriteLine(sInitInfo);
 
 				CommandLine.Utility.Arguments CommandLine = new CommandLine.Utility.Arguments(args);
 				ReqRespDNClient.Request.sHostServer = "";
 				if (args.Length == 0 || CommandLine.Contains("RUN-CHECK")) {
 					ReqRespDNClient.Request.sHostServer = "testing";
-					string message = String.Format("PALowPriorityHelper Started successfully.\r\n{0}" , sInitError);
+					string message = String.Format("PALowPriorityHelper Started successfully.\r\n{0}" , sInitInfo);
 					ReqRespDNClient.Request.RecordErrMsg("Main", "RUN-CHECK tests OK");
 					ReqRespDNClient.Request.RecordErrMsg("Main", message);
 					PA_Native.NativeMethods.MessageBoxW(IntPtr.Zero, message, "Start Test", 0);
@@ -181,7 +181,7 @@ namespace CalriTor {
 					return;
 				}
 
-				ReqRespDNClient.Request.RecordErrMsg("Main-Start-Log", sInitError);
+				ReqRespDNClient.Request.RecordErrMsg("Main-Start-Log", sInitInfo);
 
 				//this pulls in any queued logging stuff that happened before we initialized log params (log file path currently)
 				ReqRespDNClient.Request.DoQueuedLogging();
@@ -232,7 +232,7 @@ namespace CalriTor {
 				if (maxKillTimeMin < (autoStart + 10)) { maxKillTimeMin = autoStart + 10; }
 				ThreadPool.SetMaxThreads((int)maxThreadPoolThreads, (int)maxThreadPoolThreads);
 
-				sInitError += String.Format("maxT:{0} kTM:{1}, runM:{2} ", maxThreadPoolThreads, maxKillTimeMin, autoStart);
+				sInitInfo += String.Format("maxT:{0} kTM:{1}, runM:{2} ", maxThreadPoolThreads, maxKillTimeMin, autoStart);
 				System.Timers.Timer opTimer = new System.Timers.Timer(autoStart * 60 * 1000);
 				opTimer.Elapsed += new System.Timers.ElapsedEventHandler(opTimeout_Elapsed);
 				opTimer.Start();
@@ -245,8 +245,8 @@ namespace CalriTor {
 				sessionKeepAlive.Elapsed += new System.Timers.ElapsedEventHandler(sessionKeepAlive_Elapsed);
 				sessionKeepAlive.Start();
 
-				sInitError += String.Format("PCL:{0} ", (DateTime.Now - dtInitStart).Seconds);
-				ReqRespDNClient.Request.RecordErrMsg("Helper", String.Format("Helper starting up - {0}, ver={1}, log={2}", completedEventName, System.Reflection.Assembly.GetExecutingAssembly().GetName().Version, sInitError));
+				sInitInfo += String.Format("PCL:{0} ", (DateTime.Now - dtInitStart).Seconds);
+				ReqRespDNClient.Request.RecordErrMsg("Helper", String.Format("Helper starting up - {0}, ver={1}, log={2}", completedEventName, System.Reflection.Assembly.GetExecutingAssembly().GetName().Version, sInitInfo));
 
 				//This block should really only run once or every once in a while.  It's farily expensive to query this data, but
 				//it's nice to have it available.  Up to a few milliseconds of run-time when it happens to pull new data.

@@ -252,21 +252,21 @@ namespace ReqRespDNClient
         {
             SetSupportedSecurityProtocol();
 
-            string sTptHost = sAlternateAPIHostServer;
-            if(sTptHost == null)
-                sTptHost = sHostServer;
-            if (sTptHost.Length == 0)
-                sTptHost = sHostServer;
-            ushort iTptPort = sAlternateAPIHostPort;
-            if(iTptPort == 0)
-                iTptPort = sPort;
+            string sAPIHost = sAlternateAPIHostServer;
+            if(sAPIHost == null)
+                sAPIHost = sHostServer;
+            if (sAPIHost.Length == 0)
+                sAPIHost = sHostServer;
+            ushort iAPIPort = sAlternateAPIHostPort;
+            if(iAPIPort == 0)
+                iAPIPort = sPort;
 
-            if (sTptHost == null || sTptHost.Length < 2)
+            if (sAPIHost == null || sAPIHost.Length < 2)
             {
                 Request.RecordErrMsg(string.Format("SendExternalAPIRequest[{0}]", caller), "Host not set");
                 return false;
             }
-            if (iTptPort == 0 || iTptPort > 65535)
+            if (iAPIPort == 0 || iAPIPort > 65535)
             {
                 Request.RecordErrMsg(string.Format("SendExternalAPIRequest[{0}]", caller), "Port not set");
                 return false;
@@ -290,7 +290,7 @@ namespace ReqRespDNClient
 
                 try
                 {
-                    string uri = String.Format("{0}:{1}?API={2}", sTptHost, iTptPort, apiFunction);
+                    string uri = String.Format("{0}:{1}?API={2}", sAPIHost, iAPIPort, apiFunction);
                     if (parameters != null && parameters.Length > 0)
                     {
                         if (parameters[0] != '&')
@@ -298,7 +298,7 @@ namespace ReqRespDNClient
                         uri += parameters;
                     }
 
-                    var serverTargetUri = new Uri(String.Format("{0}:{1}", sTptHost, iTptPort)); // for our cookie container
+                    var serverTargetUri = new Uri(String.Format("{0}:{1}", sAPIHost, iAPIPort)); // for our cookie container
 
 
                     System.Net.HttpWebRequest request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(uri);
@@ -347,9 +347,9 @@ namespace ReqRespDNClient
                 }
                 catch (System.Exception ex)
                 {
-                    StringBuilder sb3 = new StringBuilder();
-                    sb3.AppendFormat("Exception: Msg={0}, Source={1}, Stack={2}, Host={3}:{4}", ex.Message, ex.Source, ex.StackTrace, sTptHost, iTptPort.ToString());
-                    Request.RecordErrMsg(string.Format("SendExternalAPIRequest[{0}]", caller), sb3.ToString());
+                    StringBuilder sb = new StringBuilder();
+                    sb.AppendFormat("Exception: Msg={0}, Source={1}, Stack={2}, Host={3}:{4}", ex.Message, ex.Source, ex.StackTrace, sAPIHost, iAPIPort.ToString());
+                    Request.RecordErrMsg(string.Format("SendExternalAPIRequest[{0}]", caller), sb.ToString());
                 }
 
                 if (!bRetryOnError)
@@ -556,9 +556,9 @@ namespace ReqRespDNClient
                 }
                 catch (System.Exception ex)
                 {
-                    StringBuilder sb3 = new StringBuilder();
-                    sb3.AppendFormat("Exception: Msg={0}, Source={1}, Stack={2}, Host={3}:{4}", ex.Message, ex.Source, ex.StackTrace, sHostServer, sPort.ToString());
-                    Request.RecordErrMsg(string.Format("SendRequest[{0}:{1}, Srv={2}:{3}]", caller, requestID, sHostServer, sPort), sb3.ToString());
+                    StringBuilder sb = new StringBuilder();
+                    sb.AppendFormat("Exception: Msg={0}, Source={1}, Stack={2}, Host={3}:{4}", ex.Message, ex.Source, ex.StackTrace, sHostServer, sPort.ToString());
+                    Request.RecordErrMsg(string.Format("SendRequest[{0}:{1}, Srv={2}:{3}]", caller, requestID, sHostServer, sPort), sb.ToString());
                 }
                 if (!bRetryOnError)
                     break;
@@ -1014,10 +1014,10 @@ namespace ReqRespDNClient
                     }
                     else if (ndpKey.GetValue("Release") != null)
                     {
-                        object orkv = ndpKey.GetValue("Release");
-                        if (orkv != null)
+                        object releaseValue = ndpKey.GetValue("Release");
+                        if (releaseValue != null)
                         {
-                            int releaseKey = (int)orkv;
+                            int releaseKey = (int)releaseValue;
                             AddVersionToList(ref retVal, CheckFor45PlusVersion(releaseKey));
                         }
                     }
