@@ -212,7 +212,7 @@ namespace ElviRex
                             uint lastcheckTimestamp = BitConverter.ToUInt32(virus_update_date, 0);
                             DateTime _date;
                             DateTime converted = new DateTime(1970, 1, 1);
-                            converted = converted.AddSeconds((double)lastcheckTimestamp);
+                            converted = converted.AddSeconds(lastcheckTimestamp);
                             _date = converted.ToLocalTime();
                             newAntiVirus.virus_update_date = _date.ToString("yyyy-MM-dd") + ZERO_TIME;
                         }
@@ -279,7 +279,6 @@ namespace ElviRex
                         {
                             String contents = "";
                             String[] line_content = null;
-                            new List<string>();
                             String filename = BuildIniFileAddress(__name);
 
                             // Put in place to handle not being able to read file or for file not being found.
@@ -402,7 +401,6 @@ namespace ElviRex
                             {
                                 String contents = "";
                                 String[] line_content = null;
-                                new List<string>();
                                 String filename = BuildIniFileAddress(__name);
 
                                 // Put in place to handle not being able to read file or for file not being found.
@@ -749,8 +747,8 @@ namespace ElviRex
                         }
                         if (System.IO.File.Exists(tInstallLocation + "msmpeng.exe"))
                         {
-                            FileVersionInfo FileVersionInfo = System.Diagnostics.FileVersionInfo.GetVersionInfo(tInstallLocation + "msmpeng.exe");
-                            newAntiVirus.product_version = FileVersionInfo.ProductVersion.ToString();
+                            FileVersionInfo versionInfo = System.Diagnostics.FileVersionInfo.GetVersionInfo(tInstallLocation + "msmpeng.exe");
+                            newAntiVirus.product_version = versionInfo.ProductVersion.ToString();
                         }
 
                         byte[] virus_update_date = GetRegistryKeyBinaryValue2(regKeyLocation2, "AVSignatureApplied", machineName, is64bit);
@@ -1414,9 +1412,8 @@ namespace ElviRex
 
         public static string GetRegistryDwordDate(String regKeyPath, String regValueName, String machineName)
         {
-            UIntPtr registryKeyHandle = (UIntPtr)0;
+            UIntPtr registryKeyHandle = UIntPtr.Zero;
             UIntPtr registryKeyHandle2 = HKEY_LOCAL_MACHINE;
-            IntPtr result = IntPtr.Zero;
 
             string strDate = "";
             try
@@ -1440,7 +1437,7 @@ namespace ElviRex
                     uint datFileVersion = BitConverter.ToUInt32(pvdata, 0);
 
                     DateTime converted = new DateTime(1970, 1, 1);
-                    converted = converted.AddSeconds((double)datFileVersion);
+                    converted = converted.AddSeconds(datFileVersion);
                     strDate = converted.ToString("yyyy-MM-dd") + ZERO_TIME;
                 }
 
@@ -1450,11 +1447,11 @@ namespace ElviRex
                 Constants.Logging("ERROR:", ex, "ElviRex -> AntiVirusInforamtion Exception Error GetRegistryDwordDate", Constants.logToFile);
             }
 
-            if ((UIntPtr)0 != registryKeyHandle)
+            if (UIntPtr.Zero != registryKeyHandle)
             {
                 RegCloseKey(registryKeyHandle);
             }
-            registryKeyHandle = (UIntPtr)0;
+            registryKeyHandle = UIntPtr.Zero;
 
             if (HKEY_LOCAL_MACHINE != registryKeyHandle2)
             {
@@ -1465,9 +1462,8 @@ namespace ElviRex
 
         public static string GetRegistryDwordDate2(String regKeyPath, String regValueName, String machineName, Boolean isInWOW6432Node)
         {
-            UIntPtr registryKeyHandle = (UIntPtr)0;
+            UIntPtr registryKeyHandle = UIntPtr.Zero;
             UIntPtr registryKeyHandle2 = HKEY_LOCAL_MACHINE;
-            IntPtr result = IntPtr.Zero;
 
             string strDate = "";
             try
@@ -1491,7 +1487,7 @@ namespace ElviRex
                     uint datFileVersion = BitConverter.ToUInt32(pvdata, 0);
 
                     DateTime converted = new DateTime(1970, 1, 1);
-                    converted = converted.AddSeconds((double)datFileVersion);
+                    converted = converted.AddSeconds(datFileVersion);
                     strDate = converted.ToString("yyyy-MM-dd") + ZERO_TIME;
                 }
 
@@ -1501,11 +1497,11 @@ namespace ElviRex
                 Constants.Logging("ERROR:", ex, "ElviRex -> AntiVirusInforamtion Exception Error GetRegistryDwordDate", Constants.logToFile);
             }
 
-            if ((UIntPtr)0 != registryKeyHandle)
+            if (UIntPtr.Zero != registryKeyHandle)
             {
                 RegCloseKey(registryKeyHandle);
             }
-            registryKeyHandle = (UIntPtr)0;
+            registryKeyHandle = UIntPtr.Zero;
 
             if (HKEY_LOCAL_MACHINE != registryKeyHandle2)
             {
@@ -1516,7 +1512,7 @@ namespace ElviRex
 
         public static byte[] GetRegistryKeyBinaryValue(String regKeyPath, String regValueName, String machineName)
         {
-            UIntPtr registryKeyHandle = (UIntPtr)0;
+            UIntPtr registryKeyHandle = UIntPtr.Zero;
             UIntPtr registryKeyHandle2 = HKEY_LOCAL_MACHINE;
             int encryptedDataSize = 0;
             byte[] value = null;
@@ -1534,7 +1530,7 @@ namespace ElviRex
                 if (RegOpenKeyEx_DllImport(registryKeyHandle2, regKeyPath, 0, KEY_READ | KEY_WOW64_64KEY, out registryKeyHandle) != 0
                     && RegOpenKeyEx_DllImport(registryKeyHandle2, regKeyPath, 0, KEY_READ | KEY_WOW64_32KEY, out registryKeyHandle) != 0)
                 {
-                    ReadingRegistry = 2;
+                    ReadingRegistry = FileNotFound;
                 }
 
                 if (ReadingRegistry == Success)
@@ -1554,11 +1550,11 @@ namespace ElviRex
                 Constants.Logging("ERROR:", ex, "ElviRex -> AntiVirusInforamtion Exception Error GetRegistryKeyBinaryValue", Constants.logToFile);
             }
 
-            if ((UIntPtr)0 != registryKeyHandle)
+            if (UIntPtr.Zero != registryKeyHandle)
             {
                 RegCloseKey(registryKeyHandle);
             }
-            registryKeyHandle = (UIntPtr)0;
+            registryKeyHandle = UIntPtr.Zero;
 
             if (HKEY_LOCAL_MACHINE != registryKeyHandle2)
             {
@@ -1569,7 +1565,7 @@ namespace ElviRex
 
         public static byte[] GetRegistryKeyBinaryValue2(String regKeyPath, String regValueName, String machineName, bool isInWOW6432Node)
         {
-            UIntPtr registryKeyHandle = (UIntPtr)0;
+            UIntPtr registryKeyHandle = UIntPtr.Zero;
             UIntPtr registryKeyHandle2 = HKEY_LOCAL_MACHINE;
             int encryptedDataSize = 0;
             byte[] value = null;
@@ -1588,14 +1584,14 @@ namespace ElviRex
                 {
                     if (RegOpenKeyEx_DllImport(registryKeyHandle2, regKeyPath, 0, KEY_READ | KEY_WOW64_64KEY, out registryKeyHandle) != 0)
                     {
-                        ReadingRegistry = 2;
+                        ReadingRegistry = FileNotFound;
                     }
                 }
                 else
                 {
                     if (RegOpenKeyEx_DllImport(registryKeyHandle2, regKeyPath, 0, KEY_READ | KEY_WOW64_32KEY, out registryKeyHandle) != 0)
                     {
-                        ReadingRegistry = 2;
+                        ReadingRegistry = FileNotFound;
                     }
                 }
 
@@ -1617,11 +1613,11 @@ namespace ElviRex
                 Constants.Logging("ERROR:", ex, "ElviRex -> AntiVirusInforamtion Exception Error GetRegistryKeyBinaryValue", Constants.logToFile);
             }
 
-            if ((UIntPtr)0 != registryKeyHandle)
+            if (UIntPtr.Zero != registryKeyHandle)
             {
                 RegCloseKey(registryKeyHandle);
             }
-            registryKeyHandle = (UIntPtr)0;
+            registryKeyHandle = UIntPtr.Zero;
 
             if (HKEY_LOCAL_MACHINE != registryKeyHandle2)
             {
@@ -1632,7 +1628,7 @@ namespace ElviRex
 
         public static string GetRegistryKeyValue(String regKeyPath, String regValueName, String machineName)
         {
-            UIntPtr registryKeyHandle = (UIntPtr)0;
+            UIntPtr registryKeyHandle = UIntPtr.Zero;
             UIntPtr registryKeyHandle2 = HKEY_LOCAL_MACHINE;
             uint pvtype;
             StringBuilder value = new StringBuilder(4000);
@@ -1649,7 +1645,7 @@ namespace ElviRex
                 if (RegOpenKeyEx_DllImport(registryKeyHandle2, regKeyPath, 0, KEY_READ | KEY_WOW64_64KEY, out registryKeyHandle) != 0
                     && RegOpenKeyEx_DllImport(registryKeyHandle2, regKeyPath, 0, KEY_READ | KEY_WOW64_32KEY, out registryKeyHandle) != 0)
                 {
-                    ReadingRegistry = 2;
+                    ReadingRegistry = FileNotFound;
                 }
 
                 if (ReadingRegistry == Success)
@@ -1666,11 +1662,11 @@ namespace ElviRex
                 Constants.Logging("ERROR:", ex, "ElviRex -> AntiVirusInforamtion Exception Error GetRegistryKeyValue", Constants.logToFile);
             } finally
             {
-                if ((UIntPtr)0 != registryKeyHandle)
+                if (UIntPtr.Zero != registryKeyHandle)
                 {
                     RegCloseKey(registryKeyHandle);
                 }
-                registryKeyHandle = (UIntPtr)0;
+                registryKeyHandle = UIntPtr.Zero;
 
                 if (HKEY_LOCAL_MACHINE != registryKeyHandle2)
                 {
@@ -1684,7 +1680,7 @@ namespace ElviRex
 
         public static string GetRegistryKeyValue2(String regKeyPath, String regValueName, String machineName, bool isInWOW6432Node)
         {
-            UIntPtr registryKeyHandle = (UIntPtr)0;
+            UIntPtr registryKeyHandle = UIntPtr.Zero;
             UIntPtr registryKeyHandle2 = HKEY_LOCAL_MACHINE;
             uint pvtype;
             StringBuilder value = new StringBuilder(4000);
@@ -1702,14 +1698,14 @@ namespace ElviRex
                 {
                     if (RegOpenKeyEx_DllImport(registryKeyHandle2, regKeyPath, 0, KEY_READ | KEY_WOW64_64KEY, out registryKeyHandle) != 0)
                     {
-                        ReadingRegistry = 2;
+                        ReadingRegistry = FileNotFound;
                     }
                 }
                 else
                 {
                     if (RegOpenKeyEx_DllImport(registryKeyHandle2, regKeyPath, 0, KEY_READ | KEY_WOW64_32KEY, out registryKeyHandle) != 0)
                     {
-                        ReadingRegistry = 2;
+                        ReadingRegistry = FileNotFound;
                     }
                 }
 
@@ -1729,11 +1725,11 @@ namespace ElviRex
             }
             finally
             {
-                if ((UIntPtr)0 != registryKeyHandle)
+                if (UIntPtr.Zero != registryKeyHandle)
                 {
                     RegCloseKey(registryKeyHandle);
                 }
-                registryKeyHandle = (UIntPtr)0;
+                registryKeyHandle = UIntPtr.Zero;
 
                 if (HKEY_LOCAL_MACHINE != registryKeyHandle2)
                 {

@@ -47,7 +47,6 @@ namespace ElviRex
                 DateTime dtNow = DateTime.Now;
                 string sDateString = $"{dtNow:MM'-'dd'-'yyyy',' HH:mm:ss.fff}";
 
-                String strLogMessage = message;
                 StringBuilder sbFormattedString = new StringBuilder();
 
                 // Format our output based on the logging level
@@ -55,14 +54,14 @@ namespace ElviRex
                 {
                     case LoggingCodes.LOGGING_NORMAL:
                     default:
-                        sbFormattedString.Append(CleanUpString(strLogMessage));
+                        sbFormattedString.Append(CleanUpString(message));
                         break;
 
                     case LoggingCodes.LOGGING_ERROR:
                         if (ex != null)
                         {
                             sbFormattedString.AppendFormat("{0} {1}, Source={2}, Stack={3}, Msg={4}", level,
-                                CleanUpString(ex.Message), CleanUpString(ex.Source), CleanUpString(ex.StackTrace), CleanUpString(strLogMessage));
+                                CleanUpString(ex.Message), CleanUpString(ex.Source), CleanUpString(ex.StackTrace), CleanUpString(message));
 
                             if (ex.InnerException != null)
                             {
@@ -71,17 +70,17 @@ namespace ElviRex
                         }
                         else
                         {
-                            sbFormattedString.AppendFormat("{0} {1}", level, CleanUpString(strLogMessage));
+                            sbFormattedString.AppendFormat("{0} {1}", level, CleanUpString(message));
                         }
                         break;
 
                     case LoggingCodes.LOGGING_JSON:
                         sbFormattedString.AppendLine(" Parsed data:");
-                        sbFormattedString.Append(JsonFormatter.PrettyPrint(strLogMessage));
+                        sbFormattedString.Append(JsonFormatter.PrettyPrint(message));
                         break;
 
                     case LoggingCodes.LOGGING_DEBUG:
-                        sbFormattedString.AppendFormat("{0} {1}", level, CleanUpString(strLogMessage));
+                        sbFormattedString.AppendFormat("{0} {1}", level, CleanUpString(message));
                         break;
                 }
                 Process currentProcess = Process.GetCurrentProcess();
