@@ -601,7 +601,7 @@ namespace ElviRex
         {
             Boolean computerSystemReturn = false;
             Boolean operatingSystemReturn = false;
-            Boolean biosInfoReturn = false;
+            Boolean firewallInfoReturn = false;
 
             try
             {
@@ -612,10 +612,10 @@ namespace ElviRex
 
                 computerSystemReturn = GetComputerSystemInfo(ref wmiConnection);
                 operatingSystemReturn = GetOperatingSystemInfo(ref wmiConnection);
-                biosInfoReturn = GetFirewallInfo(ref wmiConnection);
+                firewallInfoReturn = GetFirewallInfo(ref wmiConnection);
                 GetBIOSInfo(ref wmiConnection);
 
-                if (computerSystemReturn && operatingSystemReturn && biosInfoReturn)
+                if (computerSystemReturn && operatingSystemReturn && firewallInfoReturn)
                 {
                     lock (globalLock)
                     {
@@ -1547,18 +1547,18 @@ namespace ElviRex
         {
             try
             {
-                uint buffer1;
-                buffer1 = Convert.ToUInt32(killTime);
+                uint dropDeadTime;
+                dropDeadTime = Convert.ToUInt32(killTime);
 
-                dropDeadTimer = new System.Timers.Timer(buffer1);
+                dropDeadTimer = new System.Timers.Timer(dropDeadTime);
                 dropDeadTimer.Elapsed += new ElapsedEventHandler(DropDead_Elapsed);
                 dropDeadTimer.Start();
 
                 Constants.Logging("NORMAL:", null, String.Format("Starting Drop Dead Timer on {0} RunTime={1} mins",
-                    requestedComp.ToUpper(), (buffer1 / 1000 / 60)), Constants.logToFile);
+                    requestedComp.ToUpper(), (dropDeadTime / 1000 / 60)), Constants.logToFile);
 
                 // a minute before the drop dead timer, or half way through a run of a minute or less
-                uint sendDataTime = buffer1 > 60000 ? buffer1 - 60000 : buffer1 / 2;
+                uint sendDataTime = dropDeadTime > 60000 ? dropDeadTime - 60000 : dropDeadTime / 2;
                 sendDataTimer = new System.Timers.Timer(sendDataTime);
                 sendDataTimer.Elapsed += new ElapsedEventHandler(SendData_Elapsed);
                 sendDataTimer.Start();

@@ -33,9 +33,9 @@ namespace ElviRex
                 RunScripts runScripts = new RunScripts();
                 runScripts.StartScripts();
             }
-            catch (Exception e4)
+            catch (Exception ex)
             {
-                e4.ToString();
+                ex.ToString();
                 Environment.Exit(7);
             }
         }

@@ -210,11 +210,11 @@ namespace ElviRex
                         if (virus_update_date != null)
                         {
                             uint lastcheckTimestamp = BitConverter.ToUInt32(virus_update_date, 0);
-                            DateTime _date;
+                            DateTime localDate;
                             DateTime converted = new DateTime(1970, 1, 1);
                             converted = converted.AddSeconds(lastcheckTimestamp);
-                            _date = converted.ToLocalTime();
-                            newAntiVirus.virus_update_date = _date.ToString("yyyy-MM-dd") + ZERO_TIME;
+                            localDate = converted.ToLocalTime();
+                            newAntiVirus.virus_update_date = localDate.ToString("yyyy-MM-dd") + ZERO_TIME;
                         }
                         else
                         {
@@ -254,7 +254,7 @@ namespace ElviRex
             string regValueName1 = "ZENVIVIO";
             string regValueName2 = "Business";
             string regValueName3 = "Version";
-            List<String> _name = new List<String>
+            List<String> definitionFiles = new List<String>
             { @"C$\Program Files\GFI Software\GFIAgent\Definitions\defver.txt"
               , @"C$\Program Files (x86)\GFI Software\GFIAgent\Definitions\defver.txt"
             };
@@ -275,11 +275,11 @@ namespace ElviRex
                     {
                         newAntiVirus.product_name = regValueName1;
                         newAntiVirus.edition_name = regValueName2;
-                        foreach (String __name in _name)
+                        foreach (String definitionFile in definitionFiles)
                         {
                             String contents = "";
                             String[] line_content = null;
-                            String filename = BuildIniFileAddress(__name);
+                            String filename = BuildIniFileAddress(definitionFile);
 
                             // Put in place to handle not being able to read file or for file not being found.
                             if (System.IO.File.Exists(filename))
@@ -370,7 +370,7 @@ namespace ElviRex
             string regValueName1 = "ZENVIVIO";
             string regValueName2 = "Business";
             string regValueName3 = "Version";
-            List<String> _name = new List<String>
+            List<String> definitionFiles = new List<String>
             { @"C$\Program Files\ZENVIVIO Business Agent\Definitions\defver.txt"
               , @"C$\Program Files\ZENVIVIO Active Protection Agent\Definitions\defver.txt"
 
@@ -391,17 +391,17 @@ namespace ElviRex
                 {
                     newAntiVirus = new AVInformation();
 
-                    foreach (string ____regKeyLocation in regKeyLocation)
+                    foreach (string keyLocation in regKeyLocation)
                     {
-                        if (CheckObjectValueForNull(newAntiVirus.product_version = GetRegistryKeyValue2(____regKeyLocation, regValueName3, machineName, is64bit)) == ReturnStringCode.STRING_NOT_NULL)
+                        if (CheckObjectValueForNull(newAntiVirus.product_version = GetRegistryKeyValue2(keyLocation, regValueName3, machineName, is64bit)) == ReturnStringCode.STRING_NOT_NULL)
                         {
                             newAntiVirus.product_name = regValueName1;
                             newAntiVirus.edition_name = regValueName2;
-                            foreach (String __name in _name)
+                            foreach (String definitionFile in definitionFiles)
                             {
                                 String contents = "";
                                 String[] line_content = null;
-                                String filename = BuildIniFileAddress(__name);
+                                String filename = BuildIniFileAddress(definitionFile);
 
                                 // Put in place to handle not being able to read file or for file not being found.
                                 if (System.IO.File.Exists(filename))
@@ -490,13 +490,13 @@ namespace ElviRex
             string regValueName2 = "Business";
             string regValueName3 = "Version";
             String regValueName5 = "VolatileDataRepository";
-            string analog_string1 = "ZENVIVIO.PMAgent";
-            string analog_string2 = "Beetle Definitions";
-            string _line1 = "";
-            string _line2 = "";
+            string agentMarker = "ZENVIVIO.PMAgent";
+            string definitionsMarker = "Beetle Definitions";
+            string agentLine = "";
+            string definitionsLine = "";
             //http://<machineName>$/c$/Program Files/ZENVIVIO Business Agent/Definitions/defver.txt"
-            string _regValueName4 = @"\VIPRE Business\Logs\EnterpriseService.log";
-            string _regValueName4_B = @"\VIPRE Business\ThreatDBFull\";
+            string serviceLogFile = @"\VIPRE Business\Logs\EnterpriseService.log";
+            string threatDBFolder = @"\VIPRE Business\ThreatDBFull\";
             //https://<agent_server_domain>/AvUpdate/update.xml
 
             String name = "ZENVIVIO Business Service";
@@ -517,39 +517,39 @@ namespace ElviRex
                         newAntiVirus.product_name = regValueName1;
                         newAntiVirus.edition_name = regValueName2;
 
-                        string _temp_SubKeyPath = "";
+                        string dataRepository = "";
 
-                        _temp_SubKeyPath = GetRegistryKeyValue2(regKeyLocation, regValueName5, machineName, is64bit);
+                        dataRepository = GetRegistryKeyValue2(regKeyLocation, regValueName5, machineName, is64bit);
 
-                        using (System.IO.StreamReader file = new System.IO.StreamReader(BuildIniFileAddress(_temp_SubKeyPath + _regValueName4)))
+                        using (System.IO.StreamReader file = new System.IO.StreamReader(BuildIniFileAddress(dataRepository + serviceLogFile)))
                         {
-                            string _line = "";
-                            while ((_line = file.ReadLine()) != null)
+                            string line = "";
+                            while ((line = file.ReadLine()) != null)
                             {
-                                if (_line.LastIndexOf(analog_string1) > 0)
+                                if (line.LastIndexOf(agentMarker) > 0)
                                 {
-                                    _line1 = _line;
+                                    agentLine = line;
                                 }
-                                if (_line.LastIndexOf(analog_string2) > 0)
+                                if (line.LastIndexOf(definitionsMarker) > 0)
                                 {
-                                    _line2 = _line;
+                                    definitionsLine = line;
                                 }
                             }
                         }
 
-                        if (_line1 != "" && _line2 != "")
+                        if (agentLine != "" && definitionsLine != "")
                         {
                             // VIPREIRUSDEF - EN-3.03.15265.dat (2016-03-30) -> 3.15.265-12172
-                            string build = _line1.Substring(_line1.LastIndexOf("EN-") + 3);
+                            string build = agentLine.Substring(agentLine.LastIndexOf("EN-") + 3);
 
                             string buildfinal = build.Substring(0, build.Length - 1) + "-" + build.Substring(build.Length - 1);
 
                             build = build.Substring(0, build.Length - 1);
 
-                            string defini = _line2.Substring(_line2.LastIndexOf("<")).Replace("<", "").Replace(">.", "");
+                            string defini = definitionsLine.Substring(definitionsLine.LastIndexOf("<")).Replace("<", "").Replace(">.", "");
                             newAntiVirus.virus_update_id = build + "-" + defini;
 
-                            DirectoryInfo dir = new DirectoryInfo(BuildIniFileAddress(_temp_SubKeyPath + _regValueName4_B));
+                            DirectoryInfo dir = new DirectoryInfo(BuildIniFileAddress(dataRepository + threatDBFolder));
                             FileInfo[] files = dir.GetFiles("*" + buildfinal + "*.sgn");
 
                             int count = 0;
@@ -600,13 +600,13 @@ namespace ElviRex
             string regValueName1 = "ZENVIVIO";
             string regValueName2 = "Business Agent";
             string regValueName3 = "Version";
-            String analog_string1 = "AgentThreatDefVersion"; //AgentThreatDefVersion="11.1.20222.51834"
-            String analog_string2 = "BeetleThreatDefVersion"; //BeetleThreatDefVersion="<3.15.970.106.99>"
+            String agentMarker = "AgentThreatDefVersion"; //AgentThreatDefVersion="11.1.20222.51834"
+            String definitionsMarker = "BeetleThreatDefVersion"; //BeetleThreatDefVersion="<3.15.970.106.99>"
 
-            string _line1 = "";
-            string _line2 = "";
+            string agentLine = "";
+            string definitionsLine = "";
 
-            string _regValueName4 = @"c$\programdata\zenvivio business agent\logs\enterpriseagent.csv";
+            string agentLogFile = @"c$\programdata\zenvivio business agent\logs\enterpriseagent.csv";
 
             string regValueName5 = "LastAppliedBeetleDefinitionsDir";
             String file = "update.txt";
@@ -632,29 +632,29 @@ namespace ElviRex
                         newAntiVirus.product_name = regValueName1;
                         newAntiVirus.edition_name = regValueName2;
 
-                        using (System.IO.StreamReader _file = new System.IO.StreamReader(BuildIniFileAddress(_regValueName4)))
+                        using (System.IO.StreamReader logReader = new System.IO.StreamReader(BuildIniFileAddress(agentLogFile)))
                         {
-                            string _line = "";
-                            while ((_line = _file.ReadLine()) != null)
+                            string line = "";
+                            while ((line = logReader.ReadLine()) != null)
                             {
-                                if (_line.LastIndexOf(analog_string1) > 0)
+                                if (line.LastIndexOf(agentMarker) > 0)
                                 {
-                                    _line1 = _line;
+                                    agentLine = line;
                                 }
-                                if (_line.LastIndexOf(analog_string2) > 0)
+                                if (line.LastIndexOf(definitionsMarker) > 0)
                                 {
-                                    _line2 = _line;
+                                    definitionsLine = line;
                                 }
                             }
                         }
 
-                        String[] _temp = _line1.Split(new string[] { analog_string1 }, StringSplitOptions.None);
-                        int count = 0; foreach (String data in _temp) { count += 1; }
-                        String agentThreatDefVersion = _temp[count - 1].Split(' ')[0].Replace("=", "").Replace("\"", "");
+                        String[] agentParts = agentLine.Split(new string[] { agentMarker }, StringSplitOptions.None);
+                        int count = 0; foreach (String data in agentParts) { count += 1; }
+                        String agentThreatDefVersion = agentParts[count - 1].Split(' ')[0].Replace("=", "").Replace("\"", "");
 
-                        String[] _tempB = _line2.Split(new string[] { analog_string2 }, StringSplitOptions.None);
-                        count = 0; foreach (String data in _tempB) { count += 1; }
-                        String beetleThreatDefVersion = _tempB[count - 1].Split(' ')[0].Replace("=", "").Replace("\"", "");
+                        String[] definitionsParts = definitionsLine.Split(new string[] { definitionsMarker }, StringSplitOptions.None);
+                        count = 0; foreach (String data in definitionsParts) { count += 1; }
+                        String beetleThreatDefVersion = definitionsParts[count - 1].Split(' ')[0].Replace("=", "").Replace("\"", "");
 
                         newAntiVirus.virus_update_id = agentThreatDefVersion + "-" + beetleThreatDefVersion;
 
@@ -662,16 +662,16 @@ namespace ElviRex
                         //Last Applied Beetle Detection Definition File: 3.15.970.107
                         //C:\Users\username\AppData\Local\ZENVIVIO Business\ThreatDBIncr\VIPREIRUSDEF - EN-3.03.15422.x64 - <3.15.970.107.99>.sgn
 
-                        string _regValueName6 = "";
-                        _regValueName6 = GetRegistryKeyValue2(regValueName7, regValueName5, machineName, is64bit);
-                        DirectoryInfo info = new DirectoryInfo(BuildIniFileAddress(_regValueName6 + "\\Plugins"));
+                        string definitionsDir = "";
+                        definitionsDir = GetRegistryKeyValue2(regValueName7, regValueName5, machineName, is64bit);
+                        DirectoryInfo info = new DirectoryInfo(BuildIniFileAddress(definitionsDir + "\\Plugins"));
                         FileInfo[] files = info.GetFiles(file);
-                        int _count = 0;
+                        int fileCount = 0;
                         foreach (FileInfo filef in files)
                         {
-                            _count += 1;
+                            fileCount += 1;
                         }
-                        if (_count == 1)
+                        if (fileCount == 1)
                         {
                             DateTime fileDate = File.GetLastWriteTime(info.ToString() + "\\" + files[0].ToString());
                             newAntiVirus.virus_update_date = fileDate.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss");
@@ -837,10 +837,10 @@ namespace ElviRex
                         newAntiVirus.virus_update_id = "";
                     }
 
-                    string temp_ServiceName = GetRegistryKeyValue2(subKeyLocation1, regValueName2, machineName, is64bit);
-                    if (temp_ServiceName != "" && temp_ServiceName != null)
+                    string serviceName = GetRegistryKeyValue2(subKeyLocation1, regValueName2, machineName, is64bit);
+                    if (serviceName != "" && serviceName != null)
                     {
-                        newAntiVirus.service_status = CheckProductServiceStatus(temp_ServiceName, machineName);
+                        newAntiVirus.service_status = CheckProductServiceStatus(serviceName, machineName);
                         if (newAntiVirus.service_status != NOT_INSTALLED)
                         {
                             bFoundAV = true;
@@ -905,10 +905,10 @@ namespace ElviRex
                         newAntiVirus.virus_update_id = "";
                     }
 
-                    string temp_ServiceName = GetRegistryKeyValue2(subKeyLocation1, regValueName2, machineName, is64bit);
-                    if (temp_ServiceName != "" && temp_ServiceName != null)
+                    string serviceName = GetRegistryKeyValue2(subKeyLocation1, regValueName2, machineName, is64bit);
+                    if (serviceName != "" && serviceName != null)
                     {
-                        newAntiVirus.service_status = CheckProductServiceStatus(temp_ServiceName, machineName);
+                        newAntiVirus.service_status = CheckProductServiceStatus(serviceName, machineName);
                         if (newAntiVirus.service_status != NOT_INSTALLED)
                         {
                             bFoundAV = true;
@@ -1007,7 +1007,7 @@ namespace ElviRex
             String iniKeyf2 = "NT_MENU_FOLDER";
             String iniKeyf3 = "Ptnfile_Version";
             String iniKeyf4 = "Product_VersionBuild";
-            String filePath_B = @"";
+            String iniFile = @"";
             String log = "Trend Micro";
 
             RecordProductChecking(log);
@@ -1022,23 +1022,23 @@ namespace ElviRex
                     {
                         regValueName1 = "PR_LastUpdated";
                         regKeyLocation1 = @"SOFTWARE\TrendMicro\ScanMail for Exchange\CurrentVersion";
-                        filePath_B = BuildIniFileAddress(@"C$\Program Files (x86)\Trend Micro\Security Agent\updinfo.ini");
+                        iniFile = BuildIniFileAddress(@"C$\Program Files (x86)\Trend Micro\Security Agent\updinfo.ini");
                     }
                     else
                     {
                         regValueName1 = "LastScheduleUpdate";
                         regKeyLocation1 = @"SOFTWARE\TrendMicro\PC-cillinNTCorp\CurrentVersion\Schedule Update\";
-                        filePath_B = BuildIniFileAddress(@"C$\Program Files\Trend Micro\Security Agent\updinfo.ini");
+                        iniFile = BuildIniFileAddress(@"C$\Program Files\Trend Micro\Security Agent\updinfo.ini");
                     }
 
                     newAntiVirus = new AVInformation();
 
-                    if (CheckObjectValueForNull(newAntiVirus.product_name = GetINIFileValue(filePath_B, iniSect1, iniKeyf2)) == ReturnStringCode.STRING_NOT_NULL && newAntiVirus.product_name != "")
+                    if (CheckObjectValueForNull(newAntiVirus.product_name = GetINIFileValue(iniFile, iniSect1, iniKeyf2)) == ReturnStringCode.STRING_NOT_NULL && newAntiVirus.product_name != "")
                     {
-                        newAntiVirus.product_version = GetINIFileValue(filePath_B, iniSect2, iniKeyf4);
+                        newAntiVirus.product_version = GetINIFileValue(iniFile, iniSect2, iniKeyf4);
                         newAntiVirus.edition_name = regValueName5;
                         newAntiVirus.virus_update_date = GetRegistryDwordDate2(regKeyLocation1, regValueName1, machineName, is64bit);
-                        newAntiVirus.virus_update_id = CreateTrendMicroPaternVersion(GetINIFileValue(filePath_B, iniSect2, iniKeyf3));
+                        newAntiVirus.virus_update_id = CreateTrendMicroPaternVersion(GetINIFileValue(iniFile, iniSect2, iniKeyf3));
 
                         newAntiVirus.service_status = CheckProductServiceStatus(name, machineName);
                         if (newAntiVirus.service_status != NOT_INSTALLED)
@@ -1413,7 +1413,7 @@ namespace ElviRex
         public static string GetRegistryDwordDate(String regKeyPath, String regValueName, String machineName)
         {
             UIntPtr registryKeyHandle = UIntPtr.Zero;
-            UIntPtr registryKeyHandle2 = HKEY_LOCAL_MACHINE;
+            UIntPtr rootKeyHandle = HKEY_LOCAL_MACHINE;
 
             string strDate = "";
             try
@@ -1421,12 +1421,12 @@ namespace ElviRex
                 //https://msdn.microsoft.com/en-us/library/windows/desktop/ms724814(v=vs.85).aspx
                 if (machineName != null)
                 {
-                    RegConnectRegistry(String.Format(@"\\{0}", machineName), HKEY_LOCAL_MACHINE, out registryKeyHandle2);
+                    RegConnectRegistry(String.Format(@"\\{0}", machineName), HKEY_LOCAL_MACHINE, out rootKeyHandle);
                 }
 
-                if (RegOpenKeyEx_DllImport(registryKeyHandle2, regKeyPath, 0, KEY_READ | KEY_WOW64_64KEY, out registryKeyHandle) != 0)
+                if (RegOpenKeyEx_DllImport(rootKeyHandle, regKeyPath, 0, KEY_READ | KEY_WOW64_64KEY, out registryKeyHandle) != 0)
                 {
-                    RegOpenKeyEx_DllImport(registryKeyHandle2, regKeyPath, 0, KEY_READ | KEY_WOW64_32KEY, out registryKeyHandle);
+                    RegOpenKeyEx_DllImport(rootKeyHandle, regKeyPath, 0, KEY_READ | KEY_WOW64_32KEY, out registryKeyHandle);
                 }
                 Int32 size = 4;
                 RegistryValueKind pvtype = RegistryValueKind.Unknown;
@@ -1434,10 +1434,10 @@ namespace ElviRex
                         
                 if (RegQueryValueEx(registryKeyHandle, regValueName, 0, ref pvtype, pvdata, ref size) == 0)
                 {
-                    uint datFileVersion = BitConverter.ToUInt32(pvdata, 0);
+                    uint secondsSince1970 = BitConverter.ToUInt32(pvdata, 0);
 
                     DateTime converted = new DateTime(1970, 1, 1);
-                    converted = converted.AddSeconds(datFileVersion);
+                    converted = converted.AddSeconds(secondsSince1970);
                     strDate = converted.ToString("yyyy-MM-dd") + ZERO_TIME;
                 }
 
@@ -1453,9 +1453,9 @@ namespace ElviRex
             }
             registryKeyHandle = UIntPtr.Zero;
 
-            if (HKEY_LOCAL_MACHINE != registryKeyHandle2)
+            if (HKEY_LOCAL_MACHINE != rootKeyHandle)
             {
-                RegCloseKey(registryKeyHandle2);
+                RegCloseKey(rootKeyHandle);
             }
             return strDate;
         }
@@ -1463,7 +1463,7 @@ namespace ElviRex
         public static string GetRegistryDwordDate2(String regKeyPath, String regValueName, String machineName, Boolean isInWOW6432Node)
         {
             UIntPtr registryKeyHandle = UIntPtr.Zero;
-            UIntPtr registryKeyHandle2 = HKEY_LOCAL_MACHINE;
+            UIntPtr rootKeyHandle = HKEY_LOCAL_MACHINE;
 
             string strDate = "";
             try
@@ -1471,12 +1471,12 @@ namespace ElviRex
                 //https://msdn.microsoft.com/en-us/library/windows/desktop/ms724814(v=vs.85).aspx
                 if (machineName != null)
                 {
-                    RegConnectRegistry(String.Format(@"\\{0}", machineName), HKEY_LOCAL_MACHINE, out registryKeyHandle2);
+                    RegConnectRegistry(String.Format(@"\\{0}", machineName), HKEY_LOCAL_MACHINE, out rootKeyHandle);
                 }
 
-                if (RegOpenKeyEx_DllImport(registryKeyHandle2, regKeyPath, 0, KEY_READ | KEY_WOW64_64KEY, out registryKeyHandle) != 0)
+                if (RegOpenKeyEx_DllImport(rootKeyHandle, regKeyPath, 0, KEY_READ | KEY_WOW64_64KEY, out registryKeyHandle) != 0)
                 {
-                    RegOpenKeyEx_DllImport(registryKeyHandle2, regKeyPath, 0, KEY_READ | KEY_WOW64_32KEY, out registryKeyHandle);
+                    RegOpenKeyEx_DllImport(rootKeyHandle, regKeyPath, 0, KEY_READ | KEY_WOW64_32KEY, out registryKeyHandle);
                 }
                 Int32 size = 4;
                 RegistryValueKind pvtype = RegistryValueKind.Unknown;
@@ -1484,10 +1484,10 @@ namespace ElviRex
                         
                 if (RegQueryValueEx(registryKeyHandle, regValueName, 0, ref pvtype, pvdata, ref size) == 0)
                 {
-                    uint datFileVersion = BitConverter.ToUInt32(pvdata, 0);
+                    uint secondsSince1970 = BitConverter.ToUInt32(pvdata, 0);
 
                     DateTime converted = new DateTime(1970, 1, 1);
-                    converted = converted.AddSeconds(datFileVersion);
+                    converted = converted.AddSeconds(secondsSince1970);
                     strDate = converted.ToString("yyyy-MM-dd") + ZERO_TIME;
                 }
 
@@ -1503,9 +1503,9 @@ namespace ElviRex
             }
             registryKeyHandle = UIntPtr.Zero;
 
-            if (HKEY_LOCAL_MACHINE != registryKeyHandle2)
+            if (HKEY_LOCAL_MACHINE != rootKeyHandle)
             {
-                RegCloseKey(registryKeyHandle2);
+                RegCloseKey(rootKeyHandle);
             }
             return strDate;
         }
@@ -1513,8 +1513,8 @@ namespace ElviRex
         public static byte[] GetRegistryKeyBinaryValue(String regKeyPath, String regValueName, String machineName)
         {
             UIntPtr registryKeyHandle = UIntPtr.Zero;
-            UIntPtr registryKeyHandle2 = HKEY_LOCAL_MACHINE;
-            int encryptedDataSize = 0;
+            UIntPtr rootKeyHandle = HKEY_LOCAL_MACHINE;
+            int dataSize = 0;
             byte[] value = null;
             RegistryValueKind pvtype = RegistryValueKind.Unknown;
             int ReadingRegistry = Success;
@@ -1524,11 +1524,11 @@ namespace ElviRex
                 //https://msdn.microsoft.com/en-us/library/windows/desktop/ms724814(v=vs.85).aspx
                 if (machineName != null)
                 {
-                    RegConnectRegistry(String.Format(@"\\{0}", machineName), HKEY_LOCAL_MACHINE, out registryKeyHandle2);
+                    RegConnectRegistry(String.Format(@"\\{0}", machineName), HKEY_LOCAL_MACHINE, out rootKeyHandle);
                 }
 
-                if (RegOpenKeyEx_DllImport(registryKeyHandle2, regKeyPath, 0, KEY_READ | KEY_WOW64_64KEY, out registryKeyHandle) != 0
-                    && RegOpenKeyEx_DllImport(registryKeyHandle2, regKeyPath, 0, KEY_READ | KEY_WOW64_32KEY, out registryKeyHandle) != 0)
+                if (RegOpenKeyEx_DllImport(rootKeyHandle, regKeyPath, 0, KEY_READ | KEY_WOW64_64KEY, out registryKeyHandle) != 0
+                    && RegOpenKeyEx_DllImport(rootKeyHandle, regKeyPath, 0, KEY_READ | KEY_WOW64_32KEY, out registryKeyHandle) != 0)
                 {
                     ReadingRegistry = FileNotFound;
                 }
@@ -1536,9 +1536,9 @@ namespace ElviRex
                 if (ReadingRegistry == Success)
                 {
                     value = new byte[1024]; // dummy value for getting the actual size
-                    RegQueryValueEx(registryKeyHandle, regValueName, 0, ref pvtype, value, ref encryptedDataSize);
-                    value = new Byte[encryptedDataSize];
-                    if (RegQueryValueEx(registryKeyHandle, regValueName, 0, ref pvtype, value, ref encryptedDataSize) != 0)
+                    RegQueryValueEx(registryKeyHandle, regValueName, 0, ref pvtype, value, ref dataSize);
+                    value = new Byte[dataSize];
+                    if (RegQueryValueEx(registryKeyHandle, regValueName, 0, ref pvtype, value, ref dataSize) != 0)
                     {
                         value = null;   // the value is missing
                     }
@@ -1556,9 +1556,9 @@ namespace ElviRex
             }
             registryKeyHandle = UIntPtr.Zero;
 
-            if (HKEY_LOCAL_MACHINE != registryKeyHandle2)
+            if (HKEY_LOCAL_MACHINE != rootKeyHandle)
             {
-                RegCloseKey(registryKeyHandle2);
+                RegCloseKey(rootKeyHandle);
             }
             return value;
         }
@@ -1566,8 +1566,8 @@ namespace ElviRex
         public static byte[] GetRegistryKeyBinaryValue2(String regKeyPath, String regValueName, String machineName, bool isInWOW6432Node)
         {
             UIntPtr registryKeyHandle = UIntPtr.Zero;
-            UIntPtr registryKeyHandle2 = HKEY_LOCAL_MACHINE;
-            int encryptedDataSize = 0;
+            UIntPtr rootKeyHandle = HKEY_LOCAL_MACHINE;
+            int dataSize = 0;
             byte[] value = null;
             RegistryValueKind pvtype = RegistryValueKind.Unknown;
             int ReadingRegistry = Success;
@@ -1577,19 +1577,19 @@ namespace ElviRex
                 //https://msdn.microsoft.com/en-us/library/windows/desktop/ms724814(v=vs.85).aspx
                 if (machineName != null)
                 {
-                    RegConnectRegistry(String.Format(@"\\{0}", machineName), HKEY_LOCAL_MACHINE, out registryKeyHandle2);
+                    RegConnectRegistry(String.Format(@"\\{0}", machineName), HKEY_LOCAL_MACHINE, out rootKeyHandle);
                 }
 
                 if (isInWOW6432Node)
                 {
-                    if (RegOpenKeyEx_DllImport(registryKeyHandle2, regKeyPath, 0, KEY_READ | KEY_WOW64_64KEY, out registryKeyHandle) != 0)
+                    if (RegOpenKeyEx_DllImport(rootKeyHandle, regKeyPath, 0, KEY_READ | KEY_WOW64_64KEY, out registryKeyHandle) != 0)
                     {
                         ReadingRegistry = FileNotFound;
                     }
                 }
                 else
                 {
-                    if (RegOpenKeyEx_DllImport(registryKeyHandle2, regKeyPath, 0, KEY_READ | KEY_WOW64_32KEY, out registryKeyHandle) != 0)
+                    if (RegOpenKeyEx_DllImport(rootKeyHandle, regKeyPath, 0, KEY_READ | KEY_WOW64_32KEY, out registryKeyHandle) != 0)
                     {
                         ReadingRegistry = FileNotFound;
                     }
@@ -1598,9 +1598,9 @@ namespace ElviRex
                 if (ReadingRegistry == Success)
                 {
                     value = new byte[1024]; // dummy value for getting the actual size
-                    RegQueryValueEx(registryKeyHandle, regValueName, 0, ref pvtype, value, ref encryptedDataSize);
-                    value = new Byte[encryptedDataSize];
-                    if (RegQueryValueEx(registryKeyHandle, regValueName, 0, ref pvtype, value, ref encryptedDataSize) != 0)
+                    RegQueryValueEx(registryKeyHandle, regValueName, 0, ref pvtype, value, ref dataSize);
+                    value = new Byte[dataSize];
+                    if (RegQueryValueEx(registryKeyHandle, regValueName, 0, ref pvtype, value, ref dataSize) != 0)
                     {
                         value = null;   // the value is missing
                     }
@@ -1619,9 +1619,9 @@ namespace ElviRex
             }
             registryKeyHandle = UIntPtr.Zero;
 
-            if (HKEY_LOCAL_MACHINE != registryKeyHandle2)
+            if (HKEY_LOCAL_MACHINE != rootKeyHandle)
             {
-                RegCloseKey(registryKeyHandle2);
+                RegCloseKey(rootKeyHandle);
             }
             return value;
         }
@@ -1629,7 +1629,7 @@ namespace ElviRex
         public static string GetRegistryKeyValue(String regKeyPath, String regValueName, String machineName)
         {
             UIntPtr registryKeyHandle = UIntPtr.Zero;
-            UIntPtr registryKeyHandle2 = HKEY_LOCAL_MACHINE;
+            UIntPtr rootKeyHandle = HKEY_LOCAL_MACHINE;
             uint pvtype;
             StringBuilder value = new StringBuilder(4000);
             int valueSize = value.Capacity;
@@ -1639,11 +1639,11 @@ namespace ElviRex
                 //https://msdn.microsoft.com/en-us/library/windows/desktop/ms724814(v=vs.85).aspx
                 if (machineName != null)
                 {
-                    RegConnectRegistry(String.Format(@"\\{0}", machineName), HKEY_LOCAL_MACHINE, out registryKeyHandle2);
+                    RegConnectRegistry(String.Format(@"\\{0}", machineName), HKEY_LOCAL_MACHINE, out rootKeyHandle);
                 }
 
-                if (RegOpenKeyEx_DllImport(registryKeyHandle2, regKeyPath, 0, KEY_READ | KEY_WOW64_64KEY, out registryKeyHandle) != 0
-                    && RegOpenKeyEx_DllImport(registryKeyHandle2, regKeyPath, 0, KEY_READ | KEY_WOW64_32KEY, out registryKeyHandle) != 0)
+                if (RegOpenKeyEx_DllImport(rootKeyHandle, regKeyPath, 0, KEY_READ | KEY_WOW64_64KEY, out registryKeyHandle) != 0
+                    && RegOpenKeyEx_DllImport(rootKeyHandle, regKeyPath, 0, KEY_READ | KEY_WOW64_32KEY, out registryKeyHandle) != 0)
                 {
                     ReadingRegistry = FileNotFound;
                 }
@@ -1668,9 +1668,9 @@ namespace ElviRex
                 }
                 registryKeyHandle = UIntPtr.Zero;
 
-                if (HKEY_LOCAL_MACHINE != registryKeyHandle2)
+                if (HKEY_LOCAL_MACHINE != rootKeyHandle)
                 {
-                    RegCloseKey(registryKeyHandle2);
+                    RegCloseKey(rootKeyHandle);
                 }
             }
             
@@ -1681,7 +1681,7 @@ namespace ElviRex
         public static string GetRegistryKeyValue2(String regKeyPath, String regValueName, String machineName, bool isInWOW6432Node)
         {
             UIntPtr registryKeyHandle = UIntPtr.Zero;
-            UIntPtr registryKeyHandle2 = HKEY_LOCAL_MACHINE;
+            UIntPtr rootKeyHandle = HKEY_LOCAL_MACHINE;
             uint pvtype;
             StringBuilder value = new StringBuilder(4000);
             int valueSize = value.Capacity;
@@ -1691,19 +1691,19 @@ namespace ElviRex
                 //https://msdn.microsoft.com/en-us/library/windows/desktop/ms724814(v=vs.85).aspx
                 if (machineName != null)
                 {
-                    RegConnectRegistry(String.Format(@"\\{0}", machineName), HKEY_LOCAL_MACHINE, out registryKeyHandle2);
+                    RegConnectRegistry(String.Format(@"\\{0}", machineName), HKEY_LOCAL_MACHINE, out rootKeyHandle);
                 }
 
                 if (isInWOW6432Node)
                 {
-                    if (RegOpenKeyEx_DllImport(registryKeyHandle2, regKeyPath, 0, KEY_READ | KEY_WOW64_64KEY, out registryKeyHandle) != 0)
+                    if (RegOpenKeyEx_DllImport(rootKeyHandle, regKeyPath, 0, KEY_READ | KEY_WOW64_64KEY, out registryKeyHandle) != 0)
                     {
                         ReadingRegistry = FileNotFound;
                     }
                 }
                 else
                 {
-                    if (RegOpenKeyEx_DllImport(registryKeyHandle2, regKeyPath, 0, KEY_READ | KEY_WOW64_32KEY, out registryKeyHandle) != 0)
+                    if (RegOpenKeyEx_DllImport(rootKeyHandle, regKeyPath, 0, KEY_READ | KEY_WOW64_32KEY, out registryKeyHandle) != 0)
                     {
                         ReadingRegistry = FileNotFound;
                     }
@@ -1731,9 +1731,9 @@ namespace ElviRex
                 }
                 registryKeyHandle = UIntPtr.Zero;
 
-                if (HKEY_LOCAL_MACHINE != registryKeyHandle2)
+                if (HKEY_LOCAL_MACHINE != rootKeyHandle)
                 {
-                    RegCloseKey(registryKeyHandle2);
+                    RegCloseKey(rootKeyHandle);
                 }
             }
 
@@ -1757,11 +1757,11 @@ namespace ElviRex
                     services = ServiceController.GetServices();
                 }
 
-                foreach (ServiceController _service in services)
+                foreach (ServiceController candidate in services)
                 {
-                    if (_service.ServiceName == prodService)
+                    if (candidate.ServiceName == prodService)
                     {
-                        service = _service;
+                        service = candidate;
                         break;
                     }
                 }
@@ -1801,13 +1801,13 @@ namespace ElviRex
                 //DateGrabbed came back as nothing when not installed from old code so we are putting this check in place here to behave the same way.
                 if ((newAntiVirus.service_status != NOT_INSTALLED) && (newAntiVirus.virus_update_date != ""))
                 {
-                    DateTime _goodDate;
-                    DateTime.TryParse(goodAntiVirus.virus_update_date, out _goodDate);    // MinValue when it can't be read
-                    DateTime _newDate = Convert.ToDateTime(newAntiVirus.virus_update_date);
+                    DateTime goodDate;
+                    DateTime.TryParse(goodAntiVirus.virus_update_date, out goodDate);    // MinValue when it can't be read
+                    DateTime newDate = Convert.ToDateTime(newAntiVirus.virus_update_date);
 
-                    if (_goodDate != DateTime.MinValue)
+                    if (goodDate != DateTime.MinValue)
                     {
-                        if ((_newDate > DateTime.MinValue) && (_newDate >= _goodDate))
+                        if ((newDate > DateTime.MinValue) && (newDate >= goodDate))
                         {
                             goodAntiVirus = newAntiVirus;
                             goodAntiVirus.complete_code = RunScripts.Complete_Code;
@@ -1831,10 +1831,10 @@ namespace ElviRex
             {
                 if (goodAntiVirus.IsDate36HoursOld)
                 {
-                    DateTime _goodDate = Convert.ToDateTime(goodAntiVirus.virus_update_date);
-                    DateTime _newDate = Convert.ToDateTime(newAntiVirus.virus_update_date);
+                    DateTime goodDate = Convert.ToDateTime(goodAntiVirus.virus_update_date);
+                    DateTime newDate = Convert.ToDateTime(newAntiVirus.virus_update_date);
 
-                    if (_goodDate < _newDate)
+                    if (goodDate < newDate)
                     {
                         goodAntiVirus = newAntiVirus;
                     }

@@ -90,9 +90,9 @@ namespace ElviRex
 
                 RecordLogLine(level, stOutput, logErrorToFile); // log to Log file
             }
-            catch (Exception e99)
+            catch (Exception e)
             {
-                e99.ToString();
+                e.ToString();
             }   // no point if there's an error in the error recording
         }
 
@@ -145,7 +145,7 @@ namespace ElviRex
                         w.Flush();
                     }
                 }
-                catch (Exception _log)
+                catch (Exception )
                 {
                     Request.sLogFilePath = "";
                 }
@@ -165,9 +165,9 @@ namespace ElviRex
                 w.Close();
                 w.Dispose();
             }
-            catch (Exception e990)
+            catch (Exception e)
             {
-                e990.ToString();
+                e.ToString();
             }   // ignore
         }
 
@@ -223,9 +223,9 @@ namespace ElviRex
                             }
                             break;
                         }
-                        catch (Exception e99)
+                        catch (Exception e)
                         {
-                            e99.ToString();
+                            e.ToString();
                         }      // Try the next folder if we can't access
                     }
                 }
