@@ -36,7 +36,7 @@ namespace ElviRex
             catch (Exception ex)
             {
                 ex.ToString();
-                Environment.Exit(7);
+                Environment.Exit(Convert.ToInt16(RunScripts.ExitCode.EXIT_CODE_MAIN_EXCEPTION));
             }
         }
         #endregion
